@@ -12,6 +12,7 @@ using CSCore.DSP;
 using dorvezo;
 using dorvezo.Helpers;
 using dorvezo.Screens;
+using AudioEngine = dorvezo.AudioEngine;
 
 namespace selbevex
 {

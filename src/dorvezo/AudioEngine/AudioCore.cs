@@ -2,7 +2,6 @@ using CSCore.DSP;
 using selbevex;
 using dorvezo.Helpers;
 using dorvezo.NGPackStorage;
-using MNCExtensions;
 using MoreLinq;
 using OggVorbisEncoder;
 using ProgressManager;
@@ -111,12 +110,11 @@ namespace dorvezo.AudioEngine
                 var os=new FileStream(mp3,FileMode.Create,FileAccess.Write );
                 var info=VorbisInfo.InitVariableBitRate(2,44100,0.1f);
                 var os2 = new OggStream(new Random().Next());
-                var piBuilder = new HeaderPacketBuilder();
                 var com=new Comments();
                 com.AddTag("ARTIST","TEST");
-                var piPacket = piBuilder.BuildInfoPacket(info);
-                var pcPacket = piBuilder.BuildCommentsPacket(com);
-                var pbPacket = piBuilder.BuildBooksPacket(info);
+                var piPacket = HeaderPacketBuilder.BuildInfoPacket(info);
+                var pcPacket = HeaderPacketBuilder.BuildCommentsPacket(com);
+                var pbPacket = HeaderPacketBuilder.BuildBooksPacket(info);
                 // Vorbis needs the three header packets in this order: info, comments, codebooks.
                 os2.PacketIn(piPacket);
                 os2.PacketIn(pcPacket);

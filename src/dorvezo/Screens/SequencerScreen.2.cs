@@ -1,9 +1,8 @@
 using dorvezo.Helpers;
-using dorvezo.Models;
 using MNCExtend;
 using MoreLinq;
 using MoreLinq.Extensions;
-using NGPackStorage;
+using dorvezo.NGPackStorage;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,21 +15,6 @@ namespace dorvezo.Screens
 {
     public partial class SequencerScreen : IInputableScreen
     {
-        public struct AutomationPackedPosition
-        {
-            public int VirtualizedX;
-            public float VirtualizedXSub;
-            /// <summary>
-            /// Each VirtualizedX step is a quarter of a slice, with VirtualizedXSub added as a
-            /// fractional slice offset. VirtualizedX 6 with VirtualizedXSub 0.1 gives X 1.6.
-            /// </summary>
-            public float X => VirtualizedX * 0.25f + VirtualizedXSub;
-            public float Xsub => VirtualizedXSub;
-            public int Y;
-
-            
-        }
-
         private void DrawAutomationSelection(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float chas)
         {
             if (Mode == SequencerMode.AutomationEditor || Mode == SequencerMode.TriggerFxEditor)
@@ -116,10 +100,10 @@ namespace dorvezo.Screens
                 }
                 // Stays empty when not signed in, so the right-hand text measures zero width.
                 string authendicateState = "";
-                if(game.EzmuzeCentral.Authenticated)
+                if(game.SelbevexCentral.Authenticated)
                 {
-                    authendicateState = "Authenticated: "+ game.EzmuzeCentral.UserName;
-                    if(game.EzmuzeCentral.Online)
+                    authendicateState = "Authenticated: "+ game.SelbevexCentral.UserName;
+                    if(game.SelbevexCentral.Online)
                     {
                         authendicateState += " | Connected";
                     }

@@ -1,10 +1,7 @@
-using EzIsoStorage;
 using selbevex;
-using ezmuze.SongData;
-using ezmuze.Sprites;
+using static selbevex.SongData;
 using dorvezo.Screens.Menus;
 using MNCExtend;
-using MNCExtensions;
 using MoreLinq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;

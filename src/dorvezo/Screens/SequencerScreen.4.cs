@@ -110,15 +110,15 @@ namespace dorvezo.Screens
         private void LogInToEzmuzeCentral(selbevex.Game1 game)
         {
             // LoggedIn runs as the completion callback of Login, not straight away.
-            game.EzmuzeCentral.Login(() => LoggedIn(game));
+            game.SelbevexCentral.Login(() => LoggedIn(game));
         }
 
         public void LoggedIn(selbevex.Game1 game)
         {
-            selbevex.Messaging.NewMessage("Logged in to ezmuze central", "Welcome, " + game.EzmuzeCentral.UserName + "! Good to have you.", selbevex.AlertTypes.saxamaboom);
+            selbevex.Messaging.NewMessage("Logged in to ezmuze central", "Welcome, " + game.SelbevexCentral.UserName + "! Good to have you.", selbevex.AlertTypes.saxamaboom);
 
             // save the access token so we can log in without it being shared
-            game.Settings.ECAccessToken = game.EzmuzeCentral.AccessToken;
+            game.Settings.ECAccessToken = game.SelbevexCentral.AccessToken;
             // The token is assigned before saving; otherwise the saved settings would hold the
             // previous token.
             game.DoSaveSettings();

@@ -1,13 +1,11 @@
 using selbevex;
-using ezmuze.SongData;
+using static selbevex.SongData;
 using MNCExtend;
-using MNCExtensions.ExtensionsLibFNA;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MoreLinq;
-using NGPackStorage;
-using Squasher;
+using dorvezo.NGPackStorage;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -440,7 +438,7 @@ namespace dorvezo.Screens
                     {
                         game.MasterSong.Channels.Add(new Channel()
                         {
-                            Hash = channelType.ChannelTypeHash,
+                            ChannelFormat = channelType.Name,
                             Position = pos
                         });
                         // The new channel is assumed to be the last entry of OrderedChannels,

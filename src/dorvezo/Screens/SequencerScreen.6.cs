@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using ContextMenu;
+using static dorvezo.Screens.ContextMenu;
 using selbevex;
-using ezmuze.SongData;
+using static selbevex.SongData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using TriggerFX;
@@ -273,8 +273,6 @@ namespace dorvezo.Screens
             public Rectangle VolumeRectangle;
             public Rectangle CloseRectangle;
         }
-        public bool MouseMode;
-        
         public enum AutomationEditMode
         {
             Volume, 
@@ -405,7 +403,7 @@ namespace dorvezo.Screens
                 });
             }
 
-            var ct = new ContextMenu.ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
@@ -430,7 +428,7 @@ namespace dorvezo.Screens
             }
 
 
-            var ct = new ContextMenu.ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
@@ -477,7 +475,7 @@ namespace dorvezo.Screens
                 Action = () => InsertPitch(game, 24),
                 CloseOnAction = true
             });
-            var ct = new ContextMenu.ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
@@ -508,7 +506,7 @@ namespace dorvezo.Screens
 
             menuItems.Add(new ContextMenuModel.MenuItem()
                     {Text = "Slice", Action = () => OpenTriggerFxSliceMenu(game, inputState), CloseOnAction = true});
-            var ct = new ContextMenu.ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems

@@ -1,6 +1,5 @@
-using EzmuzeCentralModels;
 using MNCExtend;
-using ezmuze.SongData;
+using static selbevex.SongData;
 using System;
 using System.Linq;
 using System.IO.Compression;
@@ -11,8 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using MoreLinq;
-using ezmuzeNGTool;
-using ezmuze.Extensions;
 using static selbevex.Game1;
 
 namespace dorvezo.Screens

@@ -1,0 +1,58 @@
+using System.IO;
+using System.Linq;
+using dorvezo.Screens;
+using Microsoft.Xna.Framework.Input;
+using selbevex;
+using Xunit;
+
+namespace selbevex.Tests
+{
+    [Collection("Game")]
+    public class StartTests
+    {
+        private readonly GameFixture fixture;
+
+        public StartTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void StartsOnTheSequencerWithANewSongAndTheInstalledPacks()
+        {
+            var game = fixture.Game;
+            Assert.IsType<SequencerScreen>(ScreenManager.Screens.Single());
+            Assert.Equal(SequencerMode.LoopEditor, fixture.Sequencer.Mode);
+            Assert.StartsWith("selbevex enhanced edition - 1.0.0.0 - ", game.Window.Title);
+            Assert.Equal("Master", game.NGPackStorage.ChannelTypes[0].Name);
+            Assert.Equal(new[] { "DEMO_drums", "DEMO_bass", "DEMO_lead" }, game.NGPackStorage.ChannelTypes.Skip(1).Select(x => x.Name));
+            var master = Assert.Single(game.MasterSong.Channels);
+            Assert.True(master.IsMaster);
+            Assert.Equal(98, game.MasterSong.BPM);
+            Assert.Equal("Untitled", game.MasterSong.Name);
+            Assert.NotNull(game.Assets.esfont);
+        }
+
+        [Fact]
+        public void ArrowKeysMoveTheCursor()
+        {
+            fixture.Press(Keys.Right);
+            fixture.Press(Keys.Right);
+            Assert.Equal(2, fixture.Sequencer.CursX);
+            fixture.Press(Keys.Left);
+            Assert.Equal(1, fixture.Sequencer.CursX);
+        }
+
+        [Fact]
+        public void SettingsAreSavedAndReadBack()
+        {
+            var game = fixture.Game;
+            game.Settings.LoopSong = true;
+            game.DoSaveSettings();
+            Assert.True(Settings.Load().LoopSong);
+            File.Delete(Path.Combine(GameFixture.Folder, "settings.json"));
+            Assert.False(Settings.Load().LoopSong);
+        }
+    }
+}

@@ -46,18 +46,41 @@ namespace selbevex.Tests
         }
 
         /// <summary>
-        /// One frame with these keys down (then a frame with them up).
+        /// One frame with these keys down (then a frame with them up), the mouse left as it is.
         /// </summary>
         public void Press(params Keys[] keys)
         {
-            Frame(new KeyboardState(keys));
-            Frame(new KeyboardState());
+            var mouse = Game.InputState.CurrentState.MouseState;
+            Frame(new KeyboardState(keys), mouse);
+            Frame(new KeyboardState(), mouse);
         }
 
         public void Frame(KeyboardState keyboard, MouseState mouse = default, GamePadState pad = default)
         {
             Game.InputState.Update(keyboard, mouse, pad);
             Game.Step(new GameTime());
+        }
+
+        /// <summary>
+        /// Picks the item with this text in the menu on top, and presses Enter.
+        /// </summary>
+        public void Choose(string text)
+        {
+            var menu = Assert.IsType<ContextMenu>(ScreenManager.Top);
+            menu.Selected = menu.Model.ContextMenuItems.FindIndex(x => x.Text == text);
+            Assert.True(menu.Selected > -1, text + " is not in the menu");
+            Press(Keys.Enter);
+        }
+
+        /// <summary>
+        /// A channel of the given type below the others, the cursor on it.
+        /// </summary>
+        public SongData.Channel AddChannel(string format)
+        {
+            var channel = new SongData.Channel { ChannelFormat = format, Position = Game.MasterSong.Channels.Max(x => x.Position) + 1 };
+            Game.MasterSong.Channels.Add(channel);
+            Sequencer.CursY = Game.MasterSong.OrderedChannels.IndexOf(channel);
+            return channel;
         }
 
         public void Dispose()

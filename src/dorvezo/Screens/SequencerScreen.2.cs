@@ -89,7 +89,7 @@ namespace dorvezo.Screens
                 if (block?.Pack != null && block.Loop != null)
                 {
                     // Channel format names are matched case-insensitively.
-                    var channelFormat = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.Channels[CursY].ChannelFormat.ToLower());
+                    var channelFormat = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[CursY].ChannelFormat.ToLower());
                     var channelType = channelFormat.Packs.FirstOrDefault(x => x.PackId == block.Pack);
                     var pack = channelType?.Loops.FirstOrDefault(x => x.Id == block.Loop);
                     if (pack != null)

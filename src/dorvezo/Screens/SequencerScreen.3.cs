@@ -117,7 +117,7 @@ namespace dorvezo.Screens
 
                     if (inputState.IsMouseButtonJustPressed(MouseButtons.LeftMouse))
                     {
-                        Channel channel = game.MasterSong.Channels[mouseOverChannel];
+                        Channel channel = game.MasterSong.OrderedChannels[mouseOverChannel];
 
                         if (hoveringMute)
                             if (!channel.IsMaster)

@@ -219,7 +219,7 @@ namespace dorvezo.Screens
                     new ContextMenu.ContextMenuModel.MenuItem
                     {
                         Text = $"Collapse Area",
-                        Action = () => Debug.WriteLine("Test: "),
+                        Action = () => CollapseArea(game),
                     }
                 });
             }
@@ -259,11 +259,11 @@ namespace dorvezo.Screens
             if (CursY > 0)
             {
                 // Not offered on the last row. The master tests below apply to this row and to the
-                // row above it.
+                // row below it.
                 if (CursY < game.MasterSong.Channels.Count - 1)
                 {
                     if (!game.MasterSong.OrderedChannels[CursY].IsMaster
-                        && !game.MasterSong.OrderedChannels[CursY - 1].IsMaster)
+                        && !game.MasterSong.OrderedChannels[CursY + 1].IsMaster)
                     {
                         items.Add(new ContextMenu.ContextMenuModel.MenuItem
                         {
@@ -497,10 +497,15 @@ namespace dorvezo.Screens
 
         private void CutAndCollapse(Game1 game)
         {
-            // SongLength is refreshed before it bounds the shift loop below.
-            game.MasterSong.DoSongEnd();
             // The buffer must be taken before ClearArea, or the cut would copy empty blocks.
             CopyBuffer = songUtilities.MakeCopyBuffer(game.MasterSong, (int)SelectStart.X, (int)SelectEnd.X, (int)SelectStart.Y, (int)SelectEnd.Y);
+            CollapseArea(game);
+        }
+
+        private void CollapseArea(Game1 game)
+        {
+            // SongLength is refreshed before it bounds the shift loop below.
+            game.MasterSong.DoSongEnd();
             // The selection is inclusive at both ends, so SelectStart.X 2 and SelectEnd.X 5 gives
             // a width of 4.
             int copyWidth = (int)(SelectEnd.X - SelectStart.X) + 1;
@@ -508,9 +513,8 @@ namespace dorvezo.Screens
             for (int y = (int)SelectStart.Y; y <= SelectEnd.Y; y++)
             {
                 // Every block right of the selection moves copyWidth columns left, closing the gap
-                // left by the clear. Columns from SongLength - copyWidth onward are not used as
-                // sources.
-                for (int x = (int)SelectEnd.X + 1; x < (game.MasterSong.SongLength - copyWidth); x++)
+                // left by the clear.
+                for (int x = (int)SelectEnd.X + 1; x < game.MasterSong.SongLength; x++)
                 {
                     game.MasterSong.MoveBlock(x, y, x - copyWidth, y);
                 }
@@ -610,7 +614,6 @@ namespace dorvezo.Screens
                 // The gap opened is as wide as the current selection, not the copy buffer. For
                 // example, SelectStart.X 3 and SelectEnd.X 6 gives 4 columns.
                 int copyWidth = (int)(SelectEnd.X - SelectStart.X) + 1;
-                ClearArea(game);
 
                 for (int y = (int)SelectStart.Y; y <= SelectEnd.Y; y++)
                 {

@@ -37,6 +37,7 @@ namespace selbevex.Tests
         {
             Game.StopSong();
             Game.MasterSong = new SongData(true);
+            Game.Settings = new Settings();
             ScreenManager.RemoveAllMenus();
             Game.InputState = new StateAwareInputState();
             var fresh = new SequencerScreen(Game.SpriteBatch, Game.Assets);

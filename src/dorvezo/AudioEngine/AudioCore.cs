@@ -162,7 +162,8 @@ namespace dorvezo.AudioEngine
                     {
                         os2.PacketIn(packet);
 
-                        while (!os2.Finished && os2.PageOut(out page, false))
+                        // Once the last packet is in, the pages still held are forced out.
+                        while (os2.PageOut(out page, os2.Finished))
                         {
                             os.Write(page.Header, 0, page.Header.Length);
                             os.Write(page.Body, 0, page.Body.Length);
@@ -532,7 +533,9 @@ namespace dorvezo.AudioEngine
                         }
                         // This pass only sets the filter parameters and the rate-crush read index,
                         // so both slots have them before any sample is read. Red uses delay depth
-                        // and blue uses FX.
+                        // and blue uses FX. A closed slot leaves a filter it shares with the other
+                        // slot alone.
+                        if (mVal > 0)
                         switch (mod)
                         {
                             case FilterDo.LowPass:
@@ -586,6 +589,9 @@ namespace dorvezo.AudioEngine
                         }
                     }
 
+                    // An index below i returns output this loop has already written back.
+                    calcSample = (short)(sample[samplePosition] * GlobalAmp);
+                    calcSample = (short)(calcSample * AUTO_VU);
                     for (var j = 0; j < 2; j++)
                     {
                         var mod = redFilter;
@@ -595,9 +601,6 @@ namespace dorvezo.AudioEngine
                             mod = blueFilter;
                             mVal = AUTO_FX;
                         }
-                        // An index below i returns output this loop has already written back.
-                        calcSample = (short)(sample[samplePosition] * GlobalAmp);
-                        calcSample = (short)(calcSample * AUTO_VU);
                         if (mVal > 0)
                         {
                             switch (mod)

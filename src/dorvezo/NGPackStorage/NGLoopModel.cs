@@ -95,7 +95,8 @@ namespace dorvezo.NGPackStorage
         }
 
         /// <summary>
-        /// Windowed frames taken from the source at its own pace and laid down at the output's.
+        /// Windowed frames taken from the source at its own pace and laid down at the output's;
+        /// each frame is moved by up to a quarter window to where it best continues the last one.
         /// </summary>
         private static float[] OverlapAdd(float[] source, int length)
         {
@@ -103,20 +104,42 @@ namespace dorvezo.NGPackStorage
             var output = new float[length];
             var weight = new float[length];
             var analysisHop = (double)SynthesisHop * source.Length / length;
+            var previous = 0;
             for (var frame = 0; frame * SynthesisHop < length; frame++)
             {
                 var inPos = (int)(frame * analysisHop);
+                if (frame > 0)
+                {
+                    var best = double.MinValue;
+                    var bestPos = inPos;
+                    for (var candidate = Math.Max(0, inPos - Window / 4); candidate <= inPos + Window / 4; candidate++)
+                    {
+                        var correlation = 0.0;
+                        for (var j = 0; j < Window / 2; j += 2)
+                        {
+                            correlation += At(source, candidate + j) * At(source, previous + SynthesisHop + j);
+                        }
+                        if (correlation > best)
+                        {
+                            best = correlation;
+                            bestPos = candidate;
+                        }
+                    }
+                    inPos = bestPos;
+                }
+                previous = inPos;
                 var outPos = frame * SynthesisHop;
                 for (var j = 0; j < Window && outPos + j < length; j++)
                 {
-                    var s = inPos + j < source.Length ? source[inPos + j] : 0;
-                    output[outPos + j] += s * window[j];
+                    output[outPos + j] += At(source, inPos + j) * window[j];
                     weight[outPos + j] += window[j];
                 }
             }
             for (var i = 0; i < length; i++) output[i] /= Math.Max(weight[i], 0.001f);
             return output;
         }
+
+        private static float At(float[] source, int index) => index < source.Length ? source[index] : 0;
 
         /// <summary>
         /// Each frame's bins keep their magnitudes, and their phases advance at the measured
@@ -137,7 +160,7 @@ namespace dorvezo.NGPackStorage
                 var outPos = frame * SynthesisHop;
                 for (var j = 0; j < Window; j++)
                 {
-                    buffer[j] = new Complex(inPos + j < source.Length ? source[inPos + j] * window[j] : 0, 0);
+                    buffer[j] = new Complex(At(source, inPos + j) * window[j], 0);
                 }
                 FftSharp.FFT.Forward(buffer);
                 for (var b = 0; b < Window; b++)

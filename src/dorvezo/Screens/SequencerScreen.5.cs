@@ -53,11 +53,11 @@ namespace dorvezo.Screens
                 ContextMenuItems = new List<ContextMenu.ContextMenuModel.MenuItem>
                 {
                     new ContextMenu.ContextMenuModel.MenuItem
-                        {Text = $"Copy Automation", Action = () => Debug.WriteLine("1"), CloseOnAction = true},
+                        {Text = $"Copy Automation", Action = () => CopyAutomation(game), CloseOnAction = true},
                     new ContextMenu.ContextMenuModel.MenuItem
-                        {Text = $"Clear Automation", Action = () => Debug.WriteLine("1"), CloseOnAction = true},
+                        {Text = $"Clear Automation", Action = () => ClearAutomation(game), CloseOnAction = true},
                     new ContextMenu.ContextMenuModel.MenuItem
-                        {Text = $"Paste Automation", Action = () => Debug.WriteLine("1"), CloseOnAction = true},
+                        {Text = $"Paste Automation", Action = () => PasteAutomation(game), CloseOnAction = true},
                     new ContextMenu.ContextMenuModel.MenuItem
                         {Text = $"Select Trick", Action = () => OpenTrickMenu(game, inputState), CloseOnAction = true, GoesToFurtherMenu = true},
                      new ContextMenu.ContextMenuModel.MenuItem

@@ -255,11 +255,6 @@ namespace dorvezo.Screens
                 RemoveFXAtCurrentPosition(game);
             }
 
-            if (inputState.IsComboButtonJustPressed(new ComboInput() {GamePadButton = Buttons.B, Key = Keys.Delete}))
-            {
-                RemoveFXAtCurrentPosition(game);
-            }
-
             return false;
         }
         public class ChannelHeaderRectangles
@@ -347,8 +342,9 @@ namespace dorvezo.Screens
             // song.
             if (block == null)
             {
-                block = new BlockData();
-                game.MasterSong.SafeSetBlock(CursX, CursY, block);
+                game.MasterSong.SafeSetBlock(CursX, CursY, new BlockData());
+                // The song keeps a copy, so the block is read back from it.
+                block = game.MasterSong.SafeGetBlock(CursX, CursY);
             }
 
             var slice = block.SliceModel[cursXSubPos];

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MNCExtend;
 using Microsoft.Xna.Framework;
@@ -131,6 +132,51 @@ namespace dorvezo.Screens
                 var level = block.AutomationSystem[0].Automation[0].Start;
                 spriteBatch.Draw(game.pixel, new Rectangle(cell.X + 1, cell.Y + (int)(cell.Height * (1 - level)) - 1, 6, 2), Color.White * 0.6f);
             });
+        }
+
+        private List<SongData.AutomationDataClass> automationCopyBuffer;
+
+        /// <summary>
+        /// Keeps the selected range's values of the current lane.
+        /// </summary>
+        private void CopyAutomation(Game1 game)
+        {
+            automationCopyBuffer = new List<SongData.AutomationDataClass>();
+            for (var x = AutomationSelectStart.VirtualizedX; x < AutomationSelectEnd.VirtualizedX; x++)
+            {
+                var automation = GetVirtualizedAutomation(x, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong);
+                automationCopyBuffer.Add(new SongData.AutomationDataClass(automation.Start, automation.End) { AmpStart = automation.AmpStart, AmpEnd = automation.AmpEnd, TrickSystem = new SongData.TrickSystem(automation.TrickSystem) });
+            }
+        }
+
+        /// <summary>
+        /// Sets the selected range of the current lane back to the lane's defaults.
+        /// </summary>
+        private void ClearAutomation(Game1 game)
+        {
+            for (var x = AutomationSelectStart.VirtualizedX; x < AutomationSelectEnd.VirtualizedX; x++)
+            {
+                SetVirtualizedAutomation(x, game, new SongData.AutomationSystem(CurrentAutomationEdit).Automation[x % 4]);
+            }
+        }
+
+        /// <summary>
+        /// Writes the kept values from the selection's start.
+        /// </summary>
+        private void PasteAutomation(Game1 game)
+        {
+            for (var i = 0; i < (automationCopyBuffer?.Count ?? 0); i++)
+            {
+                var kept = automationCopyBuffer[i];
+                SetVirtualizedAutomation(AutomationSelectStart.VirtualizedX + i, game, new SongData.AutomationDataClass(kept.Start, kept.End) { AmpStart = kept.AmpStart, AmpEnd = kept.AmpEnd, TrickSystem = new SongData.TrickSystem(kept.TrickSystem) });
+            }
+        }
+
+        private void SetVirtualizedAutomation(int virtualizedX, Game1 game, SongData.AutomationDataClass automation)
+        {
+            var automationSystem = game.MasterSong.SafeGetBlockVirtualizedX(virtualizedX, AutomationSelectStart.Y).AutomationSystem[CurrentAutomationEdit];
+            automationSystem.Automation[virtualizedX % 4] = automation;
+            automationSystem.VertexValid = false;
         }
     }
 }

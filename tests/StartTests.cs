@@ -45,6 +45,19 @@ namespace selbevex.Tests
         }
 
         [Fact]
+        public void ErrorsAndMenusAreShownAndClosed()
+        {
+            Program.HandleError(new System.InvalidOperationException("broken"));
+            Assert.Contains(Messaging.Messages, m => m.Title == "Error" && m.Body == "broken");
+            fixture.Press(Keys.I);
+            fixture.Choose("Add Channel");
+            Assert.Equal(2, ScreenManager.Screens.Count);
+            ScreenManager.RemoveAllMenus();
+            Assert.Same(fixture.Sequencer, ScreenManager.Screens.Single());
+            fixture.Game.RunOneFrame();
+        }
+
+        [Fact]
         public void SettingsAreSavedAndReadBack()
         {
             var game = fixture.Game;

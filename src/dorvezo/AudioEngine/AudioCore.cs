@@ -535,7 +535,7 @@ namespace dorvezo.AudioEngine
                         // so both slots have them before any sample is read. Red uses delay depth
                         // and blue uses FX. A closed slot leaves a filter it shares with the other
                         // slot alone.
-                        if (mVal > 0)
+                        if (mVal <= 0) continue;
                         switch (mod)
                         {
                             case FilterDo.LowPass:

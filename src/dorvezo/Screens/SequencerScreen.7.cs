@@ -144,8 +144,7 @@ namespace dorvezo.Screens
             automationCopyBuffer = new List<SongData.AutomationDataClass>();
             for (var x = AutomationSelectStart.VirtualizedX; x < AutomationSelectEnd.VirtualizedX; x++)
             {
-                var automation = GetVirtualizedAutomation(x, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong);
-                automationCopyBuffer.Add(new SongData.AutomationDataClass(automation.Start, automation.End) { AmpStart = automation.AmpStart, AmpEnd = automation.AmpEnd, TrickSystem = new SongData.TrickSystem(automation.TrickSystem) });
+                automationCopyBuffer.Add(CopyOf(GetVirtualizedAutomation(x, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong)));
             }
         }
 
@@ -167,9 +166,13 @@ namespace dorvezo.Screens
         {
             for (var i = 0; i < (automationCopyBuffer?.Count ?? 0); i++)
             {
-                var kept = automationCopyBuffer[i];
-                SetVirtualizedAutomation(AutomationSelectStart.VirtualizedX + i, game, new SongData.AutomationDataClass(kept.Start, kept.End) { AmpStart = kept.AmpStart, AmpEnd = kept.AmpEnd, TrickSystem = new SongData.TrickSystem(kept.TrickSystem) });
+                SetVirtualizedAutomation(AutomationSelectStart.VirtualizedX + i, game, CopyOf(automationCopyBuffer[i]));
             }
+        }
+
+        private static SongData.AutomationDataClass CopyOf(SongData.AutomationDataClass automation)
+        {
+            return new SongData.AutomationDataClass(automation.Start, automation.End) { AmpStart = automation.AmpStart, AmpEnd = automation.AmpEnd, TrickSystem = new SongData.TrickSystem(automation.TrickSystem) };
         }
 
         private void SetVirtualizedAutomation(int virtualizedX, Game1 game, SongData.AutomationDataClass automation)

@@ -247,6 +247,34 @@ namespace selbevex.Tests
             Assert.Equal(0.75f, lead.Mixer, 1);
         }
 
+        [Fact]
+        public void AClickOnAMenuItemActsOnTheMenuOnly()
+        {
+            fixture.AddChannel("DEMO_bass");
+            Fill(1, 0, 1);
+            Select(0, 1, 1, 1);
+            // A right click on column 5 of the row opens the menu there.
+            var cell = new Point(159 + 5 * 96 + 48, 36 + 68 + 30);
+            fixture.Frame(new KeyboardState(), new MouseState(cell.X, cell.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Pressed, ButtonState.Released, ButtonState.Released));
+            fixture.Frame(new KeyboardState(), new MouseState(cell.X, cell.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            var menu = Assert.IsType<ContextMenu>(ScreenManager.Top);
+            Assert.Equal((5, 1), (Sequencer.CursX, Sequencer.CursY));
+
+            // Its third item lies over column 7; the button is held there after the menu closes.
+            var item = new Point(cell.X + 200, cell.Y + 26 * 2 + 13);
+            Assert.Equal("Quick Copy and Duplicate", menu.Model.ContextMenuItems[2].Text);
+            fixture.Frame(new KeyboardState(), new MouseState(item.X, item.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            for (var i = 0; i < 35; i++)
+            {
+                fixture.Frame(new KeyboardState(), new MouseState(item.X, item.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            }
+            fixture.Frame(new KeyboardState(), new MouseState(item.X, item.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Assert.Same(Sequencer, ScreenManager.Top);
+            Assert.Equal(new[] { 0, 1, 5, 6 }, Filled(1));
+            Assert.Equal((5, 1), (Sequencer.CursX, Sequencer.CursY));
+            Assert.Equal((new Vector2(0, 1), new Vector2(1, 1)), (Sequencer.SelectStart, Sequencer.SelectEnd));
+        }
+
         private void Click(Point point)
         {
             fixture.Frame(new KeyboardState(), new MouseState(point.X, point.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));

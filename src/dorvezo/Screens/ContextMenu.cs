@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using MNCExtend;
@@ -28,7 +29,10 @@ namespace dorvezo.Screens
         }
 
         private const int ItemHeight = 26;
-        private const int Width = 280;
+        /// <summary>
+        /// Room beside the longest text: its left margin and the ">" of a further menu.
+        /// </summary>
+        private const int Padding = 34;
 
         private readonly ExtendedSpriteBatch spriteBatch;
         private readonly Assets assets;
@@ -41,6 +45,8 @@ namespace dorvezo.Screens
             this.assets = assets;
             Model = model;
         }
+
+        private int Width => (int)Model.ContextMenuItems.Select(x => assets.esfont.MeasureString(x.Text).X).DefaultIfEmpty(0).Max() + Padding;
 
         private Rectangle ItemRectangle(Game1 game, int index)
         {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using selbevex;
 
 namespace dorvezo.Screens
@@ -14,6 +15,9 @@ namespace dorvezo.Screens
         public static readonly List<IScreen> Screens = new List<IScreen>();
 
         public static IScreen Top => Screens.LastOrDefault();
+
+        private static IScreen inputTop;
+        private static bool mouseHeld;
 
         public static void AddScreen(IScreen screen)
         {
@@ -33,14 +37,28 @@ namespace dorvezo.Screens
             if (Screens.Count > 1) Screens.RemoveRange(1, Screens.Count - 1);
         }
 
+        /// <summary>
+        /// A screen that comes to the top while a mouse button is held (the click that closed the
+        /// menu above it) sees the buttons up until all are released.
+        /// </summary>
         public static void Update(GameTime gameTime, Game1 game, StateAwareInputState inputState)
         {
-            (Top as IInputableScreen)?.UpdateInput(gameTime, game, inputState);
+            if (Top != inputTop)
+            {
+                inputTop = Top;
+                mouseHeld = AnyMouseButton(inputState.PreviousState.MouseState);
+            }
+            var input = mouseHeld ? inputState.WithoutMouseButtons() : inputState;
+            if (!AnyMouseButton(inputState.CurrentState.MouseState)) mouseHeld = false;
+            (Top as IInputableScreen)?.UpdateInput(gameTime, game, input);
             foreach (var screen in Screens.ToList())
             {
                 screen.Update(gameTime, game);
             }
         }
+
+        private static bool AnyMouseButton(MouseState mouse) =>
+            mouse.LeftButton == ButtonState.Pressed || mouse.RightButton == ButtonState.Pressed || mouse.MiddleButton == ButtonState.Pressed;
 
         public static void Draw(GameTime gameTime, Game1 game)
         {

@@ -37,6 +37,23 @@ namespace dorvezo.Screens
             }
         }
 
+        /// <summary>
+        /// The same frames with every mouse button up; the position and the wheel stay.
+        /// </summary>
+        public StateAwareInputState WithoutMouseButtons() => new StateAwareInputState
+        {
+            CurrentState = WithoutMouseButtons(CurrentState),
+            PreviousState = WithoutMouseButtons(PreviousState),
+            MouseActive = MouseActive
+        };
+
+        private static InputStates WithoutMouseButtons(InputStates state) => new InputStates
+        {
+            KeyboardState = state.KeyboardState,
+            GamePadState = state.GamePadState,
+            MouseState = new MouseState(state.MouseState.X, state.MouseState.Y, state.MouseState.ScrollWheelValue, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released)
+        };
+
         private static bool IsDown(InputStates state, MouseButtons button, InputStates before)
         {
             switch (button)

@@ -75,6 +75,58 @@ namespace selbevex.Tests
             game.RunOneFrame();
         }
 
+        /// <summary>
+        /// Holds Shift on the cursor's row and moves right, then down, so many cells.
+        /// </summary>
+        private void SelectCells(int right, int down)
+        {
+            var shift = new KeyboardState(Keys.LeftShift);
+            for (var i = 0; i < 31; i++) fixture.Frame(shift);
+            foreach (var key in Enumerable.Repeat(Keys.Right, right).Concat(Enumerable.Repeat(Keys.Down, down)))
+            {
+                fixture.Frame(new KeyboardState(Keys.LeftShift, key));
+                fixture.Frame(shift);
+            }
+            fixture.Frame(new KeyboardState());
+        }
+
+        [Fact]
+        public void ANewSongTakesTheSelectionOffRowsThatAreGone()
+        {
+            fixture.AddChannel("DEMO_bass");
+            SelectCells(1, 0);
+            Assert.Equal(1, Sequencer.SelectEnd.Y);
+            fixture.Press(Keys.Escape);
+            fixture.Choose("New Song");
+            fixture.Press(Keys.F3);
+            fixture.Press(Keys.Q);
+            Assert.Equal((0, 0), (Sequencer.CursY, Sequencer.AutomationSelectStart.Y));
+            Assert.Equal(0.875f, Song.SafeGetBlock(1, 0).AutomationSystem[0].Automation[0].Start);
+        }
+
+        [Fact]
+        public void RemovingAChannelTakesTheSelectionAndCopyOffIt()
+        {
+            var bass = fixture.AddChannel("DEMO_bass");
+            fixture.AddChannel("DEMO_lead");
+            var pack = game.NGPackStorage.ChannelTypes.First(x => x.Name == "DEMO_bass").Packs[0];
+            Song.SafeSetBlock(0, 1, new SongData.BlockData { Pack = pack.PackId, Loop = pack.Loops[0].Id });
+            Song.SafeSetBlock(1, 1, new SongData.BlockData { Pack = pack.PackId, Loop = pack.Loops[0].Id, Slice = 1 });
+            Sequencer.CursY = 1;
+            SelectCells(1, 1);
+            fixture.Press(Keys.LeftControl, Keys.C);
+            fixture.Press(Keys.I);
+            fixture.Choose("Remove Channel");
+            fixture.Press(Keys.Enter);
+            Assert.Equal(new[] { bass }, Song.OrderedChannels.Skip(1));
+            Assert.Equal((1, 1), (Sequencer.SelectStart.Y, Sequencer.SelectEnd.Y));
+            fixture.Press(Keys.LeftControl, Keys.V);
+            Assert.Contains(Messaging.Messages, m => m.Title == "No copy Buffer");
+            fixture.Press(Keys.LeftControl, Keys.X);
+            Assert.Null(Song.SafeGetBlock(1, 1).Loop);
+            Assert.NotNull(Song.SafeGetBlock(0, 1).Loop);
+        }
+
         [Fact]
         public void TricksAndTheirSpeedAreSetOverTheRange()
         {

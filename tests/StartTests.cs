@@ -58,6 +58,32 @@ namespace selbevex.Tests
         }
 
         [Fact]
+        public void ARememberedSongThatNeedsAMissingPackShowsItsDialogAtTheStart()
+        {
+            var folder = Path.Combine(GameFixture.Folder, "remembered");
+            Directory.CreateDirectory(folder);
+            fixture.AddChannel("DEMO_bass");
+            var song = Path.Combine(folder, "funk.eee");
+            SongData.SaveSong(song, fixture.Game.MasterSong);
+            File.WriteAllText(song, File.ReadAllText(song).Replace("DEMO_bass", "FUNK_bass"));
+            Settings.Folder = folder;
+            new Settings { RememberSong = true, RememberFileName = song }.Save();
+            try
+            {
+                // Not disposed: that would close the sound device that the run's other game uses.
+                var game = new Game1();
+                game.RunOneFrame();
+                Assert.Contains("Funk Essentials", Assert.IsType<DialogScreen>(ScreenManager.Top).Params.Body);
+                Assert.True(game.MasterSong.Channels.Single().IsMaster);
+            }
+            finally
+            {
+                Settings.Folder = GameFixture.Folder;
+                Game1.GameShortCut = fixture.Game;
+            }
+        }
+
+        [Fact]
         public void SettingsAreSavedAndReadBack()
         {
             var game = fixture.Game;

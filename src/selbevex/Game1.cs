@@ -58,13 +58,13 @@ namespace selbevex
             NGPackStorage = new dorvezo.NGPackStorage.NGPackStorage(GraphicsDevice, Path.Combine(content, "Packs"));
             TriggerFXManager = new TriggerFXManager();
             MasterSong = new SongData(true);
+            Sequencer = new SequencerScreen(SpriteBatch, Assets);
+            ScreenManager.Screens.Clear();
+            ScreenManager.AddScreen(Sequencer);
             if (Settings.RememberSong && File.Exists(Settings.RememberFileName))
             {
                 SongData.LoadSong(Settings.RememberFileName, this);
             }
-            Sequencer = new SequencerScreen(SpriteBatch, Assets);
-            ScreenManager.Screens.Clear();
-            ScreenManager.AddScreen(Sequencer);
         }
 
         protected override void Update(GameTime gameTime)

@@ -58,9 +58,25 @@ namespace dorvezo.Screens
 
         private readonly SongUtilities songUtilities = new SongUtilities();
 
+        private SongData shownSong;
+        private int shownChannels;
+
         public bool Update(GameTime gameTime, Game1 game)
         {
             Mode = RequestedMode;
+            // A song replaced or a channel removed puts the selections and the cursor back on a
+            // row that exists, and drops a copy whose rows are gone.
+            if (shownSong != null && (game.MasterSong != shownSong || game.MasterSong.Channels.Count < shownChannels))
+            {
+                CursY = Math.Min(CursY, game.MasterSong.Channels.Count - 1);
+                SelectStart = SelectEnd = InitialSelectStart = InitialSelectEnd = InProgressSelectStart = InProgressSelectEnd = new Vector2(CursX, CursY);
+                xAutomationSelectStart = new AutomationPackedPosition(CursX, CursY, 0);
+                initialAutomationSelectStart = new AutomationPackedPosition(CursX, CursY, 0);
+                xAutomationSelectEnd = new AutomationPackedPosition(CursX + 1, CursY, 0);
+                if (CopyBuffer != null && CopyBuffer.Source.Y + CopyBuffer.CopyData.GetLength(1) > game.MasterSong.Channels.Count) CopyBuffer = null;
+            }
+            shownSong = game.MasterSong;
+            shownChannels = game.MasterSong.Channels.Count;
             return false;
         }
 

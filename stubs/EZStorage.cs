@@ -29,17 +29,18 @@ namespace EZStorage
         }
 
         /// <summary>
-        /// The files in a subfolder whose names end in the extension, or null where the subfolder
-        /// does not exist.
+        /// The files in a subfolder whose names end in the extension, or null where none does or
+        /// the subfolder does not exist.
         /// </summary>
         public IEnumerable<DirObject> GetFilesExtended(string folder, string extension)
         {
             var path = BuildPath(folder);
             if (!Directory.Exists(path)) return null;
-            return new DirectoryInfo(path).GetFiles()
+            var files = new DirectoryInfo(path).GetFiles()
                 .Where(f => f.Name.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
                 .Select(f => new DirObject { Filename = f.Name, DateModified = f.LastWriteTime, DateCreated = f.CreationTime, Details = f.Length + " bytes" })
                 .ToList();
+            return files.Count > 0 ? files : null;
         }
     }
 }

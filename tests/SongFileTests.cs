@@ -201,7 +201,8 @@ namespace selbevex.Tests
             var utilities = new SongUtilities();
             var device = new SaveDevice(folder);
             Assert.Equal(new[] { "a.EZ5" }, utilities.LoadFiles(device).Select(x => x.Filename));
-            Assert.Equal(new[] { "No Files..." }, utilities.LoadFiles(device, "missing").Select(x => x.Filename));
+            Directory.CreateDirectory(Path.Combine(folder, "empty"));
+            Assert.Equal(new[] { "No Files..." }, utilities.LoadFiles(device, "empty").Select(x => x.Filename));
         }
     }
 }

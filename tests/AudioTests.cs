@@ -216,9 +216,13 @@ namespace selbevex.Tests
             var quantised = Automate(FilterDo.BitCrush, FilterDo.LowPass, 1, open, high);
             Assert.All(quantised.Skip(1000), x => Assert.Equal(0, x % 3968));
 
-            var clipped = Automate(FilterDo.Clipper, FilterDo.LowPass, 1, open, Sine(200, 4000));
-            var unclipped = Automate(FilterDo.Clipper, FilterDo.LowPass, 1, 1, Sine(200, 4000));
-            Assert.True(Rms(clipped, 2000, 20000) / clipped.Max() > Rms(unclipped, 2000, 20000) / unclipped.Max() * 1.1);
+            // The clipper restores the clipped block to full scale: at the default mixer the
+            // channel's level keeps its flattened peaks inside the short range.
+            var channel = Put("DEMO_bass", 0);
+            Automate(FilterDo.Clipper, FilterDo.LowPass, 1, open, high);
+            var played = new AudioCore(game, 0, doNotPlay: true).GetLoop(Song, channel, 0, channel, NGLoopModel.ChannelRequired.Left);
+            Assert.InRange(played.Max(), 32767 * 0.75 - 50, 32767 * 0.75);
+            Assert.True(played.Count(x => x >= played.Max() - 1) > Block / 4);
         }
 
         [Fact]
@@ -264,6 +268,7 @@ namespace selbevex.Tests
             foreach (var type in new[] { "DEMO_bass", "DEMO_lead", "DEMO_drums" })
             {
                 var channel = Put(type, 0, 1);
+                channel.Mixer = 1;
                 SetLane(Song.SafeGetBlock(0, Song.OrderedChannels.IndexOf(channel)), 0, 1);
                 SetLane(Song.SafeGetBlock(1, Song.OrderedChannels.IndexOf(channel)), 0, 1);
             }

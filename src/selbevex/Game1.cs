@@ -26,7 +26,7 @@ namespace selbevex
         public int rightEdge = 1280, bottomEdge = 720;
         public bool playMode;
         public bool ErrorPopUp = true;
-        public float StaticVolumeBoost = 1.5f;
+        public float StaticVolumeBoost = 1f;
         public Settings Settings;
         public SelbevexCentral SelbevexCentral = new SelbevexCentral();
         public TriggerFXManager TriggerFXManager;

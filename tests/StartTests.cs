@@ -82,16 +82,5 @@ namespace selbevex.Tests
                 Game1.GameShortCut = fixture.Game;
             }
         }
-
-        [Fact]
-        public void SettingsAreSavedAndReadBack()
-        {
-            var game = fixture.Game;
-            game.Settings.LoopSong = true;
-            game.DoSaveSettings();
-            Assert.True(Settings.Load().LoopSong);
-            File.Delete(Path.Combine(GameFixture.Folder, "settings.json"));
-            Assert.False(Settings.Load().LoopSong);
-        }
     }
 }

@@ -1,16 +1,13 @@
 using System;
-using System.Collections.Generic;
 
 namespace ProgressManager
 {
     /// <summary>
-    /// A long job's progress: shown on screen while it lives, and on the console, since the main
-    /// loop does not draw while the job runs on it.
+    /// A long job's progress, written to the console: the job runs on the main loop, which does
+    /// not draw meanwhile.
     /// </summary>
     public class ProgressInstance : IDisposable
     {
-        public static readonly List<ProgressInstance> Live = new List<ProgressInstance>();
-
         private int currentValue;
         private int shownPercent = -1;
 
@@ -34,14 +31,8 @@ namespace ProgressManager
 
         public int Percent => MaxValue > 0 ? (int)(100L * currentValue / MaxValue) : 0;
 
-        public ProgressInstance()
-        {
-            lock (Live) Live.Add(this);
-        }
-
         public void Dispose()
         {
-            lock (Live) Live.Remove(this);
         }
     }
 }

@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MNCExtend;
-using ProgressManager;
 using TriggerFX;
 
 namespace selbevex
@@ -93,13 +92,6 @@ namespace selbevex
             SpriteBatch.Begin();
             ScreenManager.Draw(gameTime, this);
             Messaging.Draw(SpriteBatch, this);
-            lock (ProgressInstance.Live)
-            {
-                foreach (var progress in ProgressInstance.Live)
-                {
-                    SpriteBatch.DrawString(Assets.esfont, $"{progress.Text} {progress.Percent}%", new Vector2(10, bottomEdge - 60), Color.White);
-                }
-            }
             SpriteBatch.End();
             base.Draw(gameTime);
         }

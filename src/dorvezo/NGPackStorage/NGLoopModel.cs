@@ -23,7 +23,6 @@ namespace dorvezo.NGPackStorage
 
         public Guid Id;
         public string Name;
-        public int BPM;
         public string File;
 
         [JsonIgnore] public string PackName;

@@ -30,7 +30,6 @@ namespace dorvezo.NGPackStorage
 
         private class PackManifest
         {
-            public string FourLetterCode;
             public string Name;
             public Guid PackId;
             public List<ChannelTypeManifest> ChannelTypes;

@@ -21,13 +21,11 @@ namespace dorvezo.Screens
         }
 
         private readonly ExtendedSpriteBatch spriteBatch;
-        private readonly Game1 game;
         public readonly DialogParams Params;
 
         public DialogScreen(ExtendedSpriteBatch spriteBatch, Game1 game, DialogParams dialogParams)
         {
             this.spriteBatch = spriteBatch;
-            this.game = game;
             Params = dialogParams;
         }
 

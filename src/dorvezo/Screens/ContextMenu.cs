@@ -36,6 +36,7 @@ namespace dorvezo.Screens
 
         private readonly ExtendedSpriteBatch spriteBatch;
         private readonly Assets assets;
+        private readonly int width;
         public readonly ContextMenuModel Model;
         public int Selected;
 
@@ -44,15 +45,14 @@ namespace dorvezo.Screens
             this.spriteBatch = spriteBatch;
             this.assets = assets;
             Model = model;
+            width = (int)Model.ContextMenuItems.Select(x => assets.esfont.MeasureString(x.Text).X).DefaultIfEmpty(0).Max() + Padding;
         }
-
-        private int Width => (int)Model.ContextMenuItems.Select(x => assets.esfont.MeasureString(x.Text).X).DefaultIfEmpty(0).Max() + Padding;
 
         private Rectangle ItemRectangle(Game1 game, int index)
         {
-            var x = (int)Math.Max(0, Math.Min(Model.Position.X, game.rightEdge - Width));
+            var x = (int)Math.Max(0, Math.Min(Model.Position.X, game.rightEdge - width));
             var y = (int)Math.Max(0, Math.Min(Model.Position.Y, game.bottomEdge - ItemHeight * Model.ContextMenuItems.Count));
-            return new Rectangle(x, y + index * ItemHeight, Width, ItemHeight);
+            return new Rectangle(x, y + index * ItemHeight, width, ItemHeight);
         }
 
         public bool UpdateInput(GameTime gameTime, Game1 game, StateAwareInputState inputState)

@@ -4,6 +4,7 @@ using dorvezo.AudioEngine;
 using dorvezo.NGPackStorage;
 using dorvezo.Screens;
 using dorvezo.Screens.Menus;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using selbevex;
 using TriggerFX;
@@ -204,6 +205,27 @@ namespace selbevex.Tests
             var played = new AudioCore(game, 0, doNotPlay: true).GetAutomatedShortArray(Song, 0, Song.OrderedChannels[1], false, NGLoopModel.ChannelRequired.Left, ramp);
             Assert.True(played[200] > played[299]);
             Assert.True(played[100] < played[199]);
+        }
+
+        [Fact]
+        public void APressThatOpensAMenuInTheTriggerEditorIsNoClickOnceItCloses()
+        {
+            fixture.Press(Keys.F2);
+            Sequencer.CursX = 5;
+            // The "+" under the one channel's header opens the add-channel menu at the mouse; its
+            // first item opens the pack menu there, whose first item adds the channel.
+            var plus = new Point(79, 36 + 68 + 32);
+            foreach (var point in new[] { plus, new Point(plus.X + 20, plus.Y + 13), new Point(plus.X + 20, plus.Y + 13) })
+            {
+                fixture.Frame(new KeyboardState(), new MouseState(point.X, point.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+                fixture.Frame(new KeyboardState(), new MouseState(point.X, point.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+                fixture.Frame(new KeyboardState(), new MouseState(point.X, point.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            }
+            Assert.Equal(2, Song.Channels.Count);
+            Assert.IsType<InsertLoopScreen>(ScreenManager.Top);
+            fixture.Press(Keys.Escape);
+            Assert.Same(Sequencer, ScreenManager.Top);
+            Assert.Equal((5, 1), (Sequencer.CursX, Sequencer.CursY));
         }
 
         [Fact]

@@ -64,6 +64,8 @@ namespace dorvezo.Screens
         public bool Update(GameTime gameTime, Game1 game)
         {
             Mode = RequestedMode;
+            // A press that opened a screen above is no click when that screen closes.
+            if (ScreenManager.Top != this) automationSelectHold = 0;
             // A song replaced or a channel removed puts the selections and the cursor back on a
             // row that exists, and drops a copy whose rows are gone.
             if (shownSong != null && (game.MasterSong != shownSong || game.MasterSong.Channels.Count < shownChannels))

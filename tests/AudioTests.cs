@@ -137,6 +137,11 @@ namespace selbevex.Tests
             Assert.True(Rms(pcm, 0, Block * 2) > 500);
             Assert.True(Rms(pcm, Block * 2 + 20000, Block) < 50);
             Assert.True(Rms(pcm, Block * 4, Block * 2) > 500);
+            // A player made around a given sound instance also renders one block a buffer.
+            var given = Path.GetTempFileName();
+            new AudioCore(new Microsoft.Xna.Framework.Audio.DynamicSoundEffectInstance(44100, Microsoft.Xna.Framework.Audio.AudioChannels.Stereo), game, doNotPlay: true).RenderSongToPCM(given);
+            Assert.Equal(pcm.Length * 2, new FileInfo(given).Length);
+            File.Delete(given);
 
             var raw = Path.GetTempFileName();
             var ogg = Path.GetTempFileName();
@@ -172,13 +177,12 @@ namespace selbevex.Tests
         {
             var bass = Put("DEMO_bass", 0);
             var full = Rms(Render(), 0, Block * 2);
-            // Each level counts twice, in the channel's pass and in the mix: half the level is a
-            // quarter of the sound.
+            // Each level counts once: half the level is half the sound.
             bass.Mixer = 0.375f;
-            Assert.Equal(0.25, Rms(Render(), 0, Block * 2) / full, 1);
+            Assert.Equal(0.5, Rms(Render(), 0, Block * 2) / full, 2);
             bass.Mixer = 0.75f;
             Song.OrderedChannels[0].Mixer = 0.375f;
-            Assert.Equal(0.25, Rms(Render(), 0, Block * 2) / full, 1);
+            Assert.Equal(0.5, Rms(Render(), 0, Block * 2) / full, 2);
         }
 
         /// <summary>

@@ -44,10 +44,9 @@ namespace dorvezo.AudioEngine
             MasterSong = game.MasterSong;
             NGPackStorage = game.NGPackStorage;
             bufferSize = 1024 * 8;
-            // Eight times the block's sample count. MixDown makes bufferSize/2 interleaved shorts,
-            // so each buffer spans two blocks of frames. Frames past a channel's block length take
-            // nothing from that channel.
-            bufferSize = dorvezo.Helpers.MathHelpers.BpmToSamples(MasterSong.BPM) * 8;
+            // Four times the block's sample count. MixDown makes bufferSize/2 interleaved shorts,
+            // which is one block of stereo frames.
+            bufferSize = dorvezo.Helpers.MathHelpers.BpmToSamples(MasterSong.BPM) * 4;
             this.dse = dynamicSoundEffectInstance;
             if (!doNotPlay)
             {
@@ -106,8 +105,8 @@ namespace dorvezo.AudioEngine
             using (new ProgressInstance {Text = "Converting to Ogg", MaxValue = 100})
             {
                 var nsamples = 1024;
-                var fs=new FileStream(wav,FileMode.Open,FileAccess.Read );
-                var os=new FileStream(mp3,FileMode.Create,FileAccess.Write );
+                using var fs=new FileStream(wav,FileMode.Open,FileAccess.Read );
+                using var os=new FileStream(mp3,FileMode.Create,FileAccess.Write );
                 var info=VorbisInfo.InitVariableBitRate(2,44100,0.1f);
                 var os2 = new OggStream(new Random().Next());
                 var com=new Comments();
@@ -797,14 +796,15 @@ namespace dorvezo.AudioEngine
         {
             var masterChannel = game.MasterSong.Channels.FirstOrDefault(x => x.IsMaster);
             if (masterChannel == null) // no master channel
-                return new byte[1]; // buffer empty, should not repeat empty
+                return new byte[0]; // buffer empty, should not repeat empty
             var buffer = new StereoBuffer
             {
                 Left = GetLoop(MasterSong, masterChannel, RenderPosition % MasterSong.SongLength, masterChannel,
                     NGLoopModel.ChannelRequired.Left),
                 Right = GetLoop(MasterSong, masterChannel, RenderPosition % MasterSong.SongLength, masterChannel,
                     NGLoopModel.ChannelRequired.Right),
-                Volume = masterChannel.Mixer
+                // The master's GetLoop has applied its level already.
+                Volume = 1
             };
             var output = MixDown(new List<StereoBuffer> { buffer }, NGLoopModel.ChannelRequired.Stereo);
             var retBuffer = new byte[output.Length * 2];
@@ -841,7 +841,8 @@ namespace dorvezo.AudioEngine
                             buffer.Left = GetLoop(MasterSong, aeChannel, position % MasterSong.SongLength, aeChannel, NGLoopModel.ChannelRequired.Left);
                         if (channelRequired != NGLoopModel.ChannelRequired.Left)
                             buffer.Right = GetLoop(MasterSong, aeChannel, position % MasterSong.SongLength, aeChannel, NGLoopModel.ChannelRequired.Right);
-                        buffer.Volume = aeChannel.Mixer;
+                        // GetLoop has applied the channel's level already.
+                        buffer.Volume = 1;
                         // Solo and mute only zero the volume after rendering, so filters, echo
                         // caches and peaks still advance.
                         if (soloMode && !aeChannel.IsSolo) // it was not coded to 'solo' in mode

@@ -196,6 +196,16 @@ namespace selbevex.Tests
             Assert.Equal(new[] { (0, 2) }, Song.SafeGetBlock(0, 1).SliceModel[0].TriggerFx.Select(x => (x.Id, x.Param)));
             game.RunOneFrame();
 
+            // A click in the gap under an empty quarter takes its append row: Up leaves the row.
+            var gap = new Point(159 + 3 * 24 + 12, 36 + 68 + 64 + 2);
+            foreach (var button in new[] { ButtonState.Released, ButtonState.Pressed, ButtonState.Released })
+            {
+                fixture.Frame(new KeyboardState(), new MouseState(gap.X, gap.Y, 0, button, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            }
+            Assert.Equal((0, 3, 1, 0), (Sequencer.CursX, Sequencer.cursXSubPos, Sequencer.CursY, Sequencer.TriggerFxYCursor));
+            fixture.Press(Keys.Up);
+            Assert.Equal(0, Sequencer.CursY);
+
             // Playback runs the stack: a reverse on the third quarter turns a ramp round there.
             Song.SafeGetBlock(0, 1).SliceModel[0].TriggerFx.Clear();
             Song.SafeGetBlock(0, 1).SliceModel[1].TriggerFx.Clear();

@@ -187,6 +187,19 @@ namespace selbevex.Tests
             Sequencer.CursY = 0;
             fixture.Press(Keys.I);
             Assert.DoesNotContain(Assert.IsType<ContextMenu>(ScreenManager.Top).Model.ContextMenuItems, x => x.Text == "Remove Channel");
+
+            // I pressed with Down on the last row, or with Up on the first, opens the menu for a
+            // row off the list: it offers no channel to remove or move.
+            ScreenManager.RemoveAllMenus();
+            fixture.AddChannel("DEMO_bass");
+            foreach (var (key, row) in new[] { (Keys.Down, 1), (Keys.Up, 0) })
+            {
+                Sequencer.CursY = row;
+                fixture.Frame(new KeyboardState(key, Keys.I));
+                Assert.Equal("Add Channel", Assert.IsType<ContextMenu>(ScreenManager.Top).Model.ContextMenuItems.Last().Text);
+                ScreenManager.RemoveAllMenus();
+                fixture.Frame(new KeyboardState());
+            }
         }
 
         [Fact]
@@ -273,6 +286,41 @@ namespace selbevex.Tests
             Assert.Equal(new[] { 0, 1, 5, 6 }, Filled(1));
             Assert.Equal((5, 1), (Sequencer.CursX, Sequencer.CursY));
             Assert.Equal((new Vector2(0, 1), new Vector2(1, 1)), (Sequencer.SelectStart, Sequencer.SelectEnd));
+        }
+
+        /// <summary>
+        /// Bright pixels in the status bar's line of text, drawn with no present after it.
+        /// </summary>
+        private int StatusTextPixels()
+        {
+            game.GraphicsDevice.Clear(Color.Black);
+            game.SpriteBatch.Begin();
+            try
+            {
+                ScreenManager.Draw(new GameTime(), game);
+            }
+            finally
+            {
+                game.SpriteBatch.End();
+            }
+            var line = new Rectangle(0, game.bottomEdge - 27, 400, 20);
+            var pixels = new Color[line.Width * line.Height];
+            game.GraphicsDevice.GetBackBufferData(line, pixels, 0, pixels.Length);
+            return pixels.Count(p => p.R > 200 && p.G > 200 && p.B > 200);
+        }
+
+        [Fact]
+        public void TheStatusBarNamesTheSongInEveryMode()
+        {
+            // A channel with no format, as a song file may hold, under the cursor with a loop.
+            fixture.AddChannel(null);
+            Fill(1, 0);
+            Assert.True(StatusTextPixels() > 100);
+            foreach (var key in new[] { Keys.F2, Keys.F3 })
+            {
+                fixture.Press(key);
+                Assert.True(StatusTextPixels() > 100);
+            }
         }
 
         private void Click(Point point)

@@ -79,7 +79,8 @@ namespace dorvezo.Screens
             // "g" format can include fractional seconds, and the split drops them, so "0:03:25.5"
             // shows as "0:03:25".
             var status = $"{game.MasterSong.Name} - {game.MasterSong.Author} - BPM:{game.MasterSong.BPM} - {game.MasterSong.SongLengthTimeSpan.ToString("g").Split('.').First()} Mode: {Mode} ";
-            // Outside the loop editor only the empty bar and its purple top line are drawn.
+            // The cursor, the selection and the loop under the cursor are shown in the loop editor
+            // only.
             if (Mode == SequencerMode.LoopEditor)
             {
                 // Selection size is inclusive, so a selection from 2 to 4 spans 3.
@@ -89,8 +90,8 @@ namespace dorvezo.Screens
                 if (block?.Pack != null && block.Loop != null)
                 {
                     // Channel format names are matched case-insensitively.
-                    var channelFormat = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[CursY].ChannelFormat.ToLower());
-                    var channelType = channelFormat.Packs.FirstOrDefault(x => x.PackId == block.Pack);
+                    var channelFormat = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[CursY].ChannelFormat?.ToLower());
+                    var channelType = channelFormat?.Packs.FirstOrDefault(x => x.PackId == block.Pack);
                     var pack = channelType?.Loops.FirstOrDefault(x => x.Id == block.Loop);
                     if (pack != null)
                     {
@@ -98,33 +99,33 @@ namespace dorvezo.Screens
                         status += $" {pack.PackName} / {pack.Name} ({block.Slice + 1})";
                     }
                 }
-                // Stays empty when not signed in, so the right-hand text measures zero width.
-                string authendicateState = "";
-                if(game.SelbevexCentral.Authenticated)
-                {
-                    authendicateState = "Authenticated: "+ game.SelbevexCentral.UserName;
-                    if(game.SelbevexCentral.Online)
-                    {
-                        authendicateState += " | Connected";
-                    }
-                    else
-                    {
-                        authendicateState += " | OFFLINE";
-                    }
-                }
-                // In mouse mode the text moves 30 px right to leave room for the purple square
-                // drawn at the left of the bar.
-                spriteBatch.DrawString(assets.esfont, status, new Vector2(5 + (MouseMode ? 30 : 0), game.bottomEdge - 27), Color.White);
-                if (MouseMode)
-                {
-                    Rectangle rec = new Rectangle(0, game.bottomEdge - 30, 30, 30);
-                    Color col = Color.Purple;
-                    spriteBatch.Draw(game.pixel, rec , col);
-                }
-                var size = assets.esfont.MeasureString(authendicateState);
-                // Right-aligned with a 5 px margin.
-                spriteBatch.DrawString(assets.esfont, authendicateState, new Vector2(game.rightEdge - 5 - size.X, game.bottomEdge - 27), Color.White);
             }
+            // Stays empty when not signed in, so the right-hand text measures zero width.
+            string authendicateState = "";
+            if(game.SelbevexCentral.Authenticated)
+            {
+                authendicateState = "Authenticated: "+ game.SelbevexCentral.UserName;
+                if(game.SelbevexCentral.Online)
+                {
+                    authendicateState += " | Connected";
+                }
+                else
+                {
+                    authendicateState += " | OFFLINE";
+                }
+            }
+            // In mouse mode the text moves 30 px right to leave room for the purple square
+            // drawn at the left of the bar.
+            spriteBatch.DrawString(assets.esfont, status, new Vector2(5 + (MouseMode ? 30 : 0), game.bottomEdge - 27), Color.White);
+            if (MouseMode)
+            {
+                Rectangle rec = new Rectangle(0, game.bottomEdge - 30, 30, 30);
+                Color col = Color.Purple;
+                spriteBatch.Draw(game.pixel, rec , col);
+            }
+            var size = assets.esfont.MeasureString(authendicateState);
+            // Right-aligned with a 5 px margin.
+            spriteBatch.DrawString(assets.esfont, authendicateState, new Vector2(game.rightEdge - 5 - size.X, game.bottomEdge - 27), Color.White);
         }
 
         public void DrawAutomationLines(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float chas, int automationType)
@@ -367,7 +368,7 @@ namespace dorvezo.Screens
                             {
 
                                 spriteBatch.Draw(game.pixel, cur.CloseRectangle, Color.Black);
-                                spriteBatch.Draw(game.pixel, cur.CloseRectangle, (hoveringUp) ? Color.Red : Color.Red * 0.5f);
+                                spriteBatch.Draw(game.pixel, cur.CloseRectangle, (hoveringClose) ? Color.Red : Color.Red * 0.5f);
 
 
                                 // Up is offered only below the second row, and only when the

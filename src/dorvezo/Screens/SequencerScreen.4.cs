@@ -610,7 +610,7 @@ namespace dorvezo.Screens
                 }
             }
 
-            return false;
+            return updatedSong;
         }
 
        /// <summary>

@@ -225,7 +225,7 @@ namespace dorvezo.Screens
             }
 
             // Removal is offered for any channel except the master.
-            if (game.MasterSong.Channels.Count > 0 && !game.MasterSong.OrderedChannels[CursY].IsMaster)
+            if (CursY > -1 && game.MasterSong.Channels.Count > CursY && !game.MasterSong.OrderedChannels[CursY].IsMaster)
             {
                 items.Add(new ContextMenu.ContextMenuModel.MenuItem
                 {
@@ -243,7 +243,7 @@ namespace dorvezo.Screens
             });
 
             //display the ordering menu options
-            if (CursY > 1)
+            if (CursY > 1 && CursY < game.MasterSong.Channels.Count)
             {
                 if (!game.MasterSong.OrderedChannels[CursY].IsMaster)
                 {

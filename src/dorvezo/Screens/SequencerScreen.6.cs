@@ -137,6 +137,8 @@ namespace dorvezo.Screens
                                     }
                                 }
                             }
+                            // A miss, such as the spacing gap under the rows, takes the append row.
+                            if (MouseTriggerFxYCursor == 999) MouseTriggerFxYCursor = slice.TriggerFx.Count;
                         }
                     }
                 }

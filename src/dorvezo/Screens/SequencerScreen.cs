@@ -116,7 +116,7 @@ namespace dorvezo.Screens
             // below derives from it.
             if (Mode == SequencerMode.PlayBack && VizMode)
             {
-                correctedHorizontalZoom = 505741f;
+                correctedHorizontalZoom = 0.505741f;
             }
 
             // Nothing is drawn, and the visible counts are not updated, until the channel types

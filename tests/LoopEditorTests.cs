@@ -117,11 +117,20 @@ namespace selbevex.Tests
 
             Fill(1, 0, 1);
             Select(0, 1, 1, 1);
+            // A block whose file left an automation entry empty copies with that entry's defaults.
+            Song.SafeGetBlock(1, 1).AutomationSystem[0].Automation[3] = null;
             fixture.Press(Keys.LeftControl, Keys.C);
             for (var i = 0; i < 4; i++) fixture.Press(Keys.Right);
             fixture.Press(Keys.LeftControl, Keys.V);
             Assert.Equal(new[] { 0, 1, 4, 5 }, Filled(1));
             Assert.Equal(1, Song.SafeGetBlock(5, 1).Slice);
+            Assert.Equal(0.75f, Song.SafeGetBlock(5, 1).AutomationSystem[0].Automation[3].Start);
+
+            // Rows of a copy that would land below the last channel are left out.
+            fixture.AddChannel("DEMO_bass");
+            var song = Song;
+            new SongUtilities().PasteOverwrite(ref song, new SongUtilities().MakeCopyBuffer(Song, 0, 1, 1, 2), 8, 2);
+            Assert.Equal(new[] { 8, 9 }, Enumerable.Range(0, 12).Where(x => Song.SafeGetBlock(x, 2)?.Loop != null));
 
             // The copy buffer keeps what was copied, not the song's blocks.
             Song.SafeGetBlock(0, 1).Slice = 3;
@@ -166,6 +175,10 @@ namespace selbevex.Tests
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Filled(1));
             Assert.Same(buffer, Sequencer.CopyBuffer);
             fixture.Choose("Clear Area");
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Filled(1));
+
+            // A block moved onto itself stays.
+            Song.MoveBlock(1, 1, 1, 1);
             Assert.Equal(new[] { 1, 2, 3, 4 }, Filled(1));
         }
 

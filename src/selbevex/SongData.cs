@@ -299,7 +299,7 @@ namespace selbevex
             public AudioEngine.AudioCore.StereoBuffer GetBuffer(int renderPosition, int samplesToFetch)
             {
 
-                if (PreRenderBuffer.Left.Length > 0)
+                if (PreRenderBuffer?.Left?.Length > 0)
                 {
                     var end = false;
                     var allowedSampleSize = samplesToFetch;
@@ -481,12 +481,12 @@ namespace selbevex
 
                     for (var automation_count = 0; automation_count < 4; automation_count++)
                     {
-                        AutomationSystem[a].Automation[automation_count].TrickSystem =
-                            new TrickSystem(o.AutomationSystem[a].Automation[automation_count].TrickSystem);
                         AutomationSystem[a].Automation[automation_count] = new AutomationDataClass();
 
                         if (o.AutomationSystem[a].Automation[automation_count] != null)
                         {
+                            AutomationSystem[a].Automation[automation_count].TrickSystem =
+                                new TrickSystem(o.AutomationSystem[a].Automation[automation_count].TrickSystem);
                             AutomationSystem[a].Automation[automation_count].Start =
                                 (float) o.AutomationSystem[a].Automation[automation_count].Start;
                             AutomationSystem[a].Automation[automation_count].End =
@@ -582,10 +582,12 @@ namespace selbevex
 
         /// <summary>
         /// The destination is cleared first, so whatever was there is discarded even when the
-        /// source slot is empty. The source block moves as a copy.
+        /// source slot is empty. The source block moves as a copy; a move onto itself leaves it.
         /// </summary>
         public void MoveBlock(int x, int y, int dx, int dy)
         {
+            if (x == dx && y == dy) return;
+
             if (OrderedChannels[dy].Blocks.ContainsKey(dx))
             {
                 OrderedChannels[dy].Blocks.Remove(dx);

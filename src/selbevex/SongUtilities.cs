@@ -89,7 +89,7 @@ namespace selbevex
 
         public void PasteOverwrite(ref SongData inputsong, CopyBufferModel copybuffer, int xpos, int ypos)
         {
-            for (int i2 = 0; i2 < copybuffer.CopyData.GetLength(1); i2++)
+            for (int i2 = 0; i2 < copybuffer.CopyData.GetLength(1) && ypos + i2 < inputsong.Channels.Count; i2++)
             {
                 // A row is pasted only when its target channel has the same format as the channel
                 // it was copied from; other rows are left as they are.
@@ -97,8 +97,8 @@ namespace selbevex
                 {
                 	for (int i = 0; i < copybuffer.CopyData.GetLength(0); i++)
                 	{
-                        // Blocks are stored by reference, so pasting one buffer twice makes the
-                        // song share those block objects.
+                        // SafeSetBlock stores a copy, so pasting one buffer twice gives the song
+                        // blocks of its own.
                         inputsong.SafeSetBlock(xpos + i, ypos + i2, copybuffer.CopyData[i, i2]);
                 	}
                 }
@@ -109,9 +109,8 @@ namespace selbevex
         {
             if (fileList.Length >= 1)
             {
-                // This marker is compared case-sensitively and differs in case from the
-                // placeholder LoadFiles returns.
-                if (fileList[0] != "No files...")
+                // The placeholder LoadFiles returns when the folder holds no files.
+                if (fileList[0] != "No Files...")
                 {
                     // The array is one longer than the list, so its last entry keeps the default
                     // DateTime.

@@ -119,9 +119,9 @@ namespace selbevex
                     var incfFile = f;
                     if (incfFile.StartsWith("C\\"))
                         incfFile = incfFile.Substring(2);
-                    // Matching is by plain string prefix, so a folder "ab" also accepts paths
-                    // under "abc"; only names with no further backslash are kept.
-                    if (incfFile.StartsWith(Path))
+                    // Matching is by the folder's path and its separator; only names with no
+                    // further backslash are kept.
+                    if (Path == "" || incfFile.StartsWith(Path + "\\"))
                     {
                         if (Path != "")
                         {
@@ -149,13 +149,11 @@ namespace selbevex
 
 
                     // The root accepts every folder; deeper paths are cut to the part after this
-                    // folder and its separator.
-                    if (incfFile.StartsWith(Path) || Path == "")
+                    // folder and its separator, and this folder itself is left out.
+                    if (incfFile.StartsWith(Path + "\\") || Path == "")
                     {
 
                         var incfFile1 = incfFile;
-                        // A path no longer than this folder plus one character is this folder
-                        // itself and is left whole.
                         if (incfFile.Length > Path.Length + 1)
                             incfFile1 = incfFile.Substring(Path.Length + 1);
 

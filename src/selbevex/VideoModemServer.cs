@@ -84,6 +84,7 @@ namespace selbevex
 
             //Start dumping binary to video communication
             Thread th = new Thread(new ThreadStart(updateTXT));
+            th.IsBackground = true;
             th.Start();
             Active = true;
         }
@@ -328,14 +329,15 @@ namespace selbevex
 
 
 
-                    string command = cmd.Substring(0, 1);
+                    string command = new[] { "direntry", "dircount", "setchunksize" }.FirstOrDefault(cmd.StartsWith) ?? cmd.Substring(0, 1);
 
 
                     System.Diagnostics.Debug.WriteLine("Processing Command: '" + command + "'");
 
                     //we have the command, so we can remove the first element from command list
-                    if (CommandList.Count > 0)
-                        CommandList.Remove(CommandList[0]);
+                    lock (CommandList)
+                        if (CommandList.Count > 0)
+                            CommandList.Remove(CommandList[0]);
 
 
                     switch (command)
@@ -353,8 +355,9 @@ namespace selbevex
                         case ("g"):
                             {
 
-                                if (CommandList.Count > 0)
-                                    CommandList.Remove(CommandList[0]);
+                                lock (CommandList)
+                                    if (CommandList.Count > 0)
+                                        CommandList.Remove(CommandList[0]);
 
                             }
                             break;
@@ -362,7 +365,7 @@ namespace selbevex
                             {
 
                                 List<string> dir = new List<string>(IS.GetFileNames(@"ReceivedSongs\*.*"));
-                                SendCMD("direntry:---" + txt.Trim() + "|" + dir[Convert.ToInt32(txt)]);
+                                SendCMD("direntry:---" + arr[1] + "|" + dir[Convert.ToInt32(arr[1])]);
                             }
                             break;
 
@@ -396,6 +399,7 @@ namespace selbevex
                             }
                             break;
                         case ("c"):
+                            try
                             {
 
 
@@ -432,6 +436,10 @@ namespace selbevex
                                         StoredPosition = StoredPosition + chunknow;
                                     }
                                 }
+                            }
+                            catch
+                            {
+
                             }
                             break;
 
@@ -550,7 +558,8 @@ namespace selbevex
         public void SendCMD(string txtToSend)
         {
             System.Diagnostics.Debug.WriteLine("sending cmd: '" + txtToSend + "'");
-            CommandList.Add(txtToSend);
+            lock (CommandList)
+                CommandList.Add(txtToSend);
 
         }
 
@@ -589,7 +598,9 @@ namespace selbevex
             if (framect > mxframe)
             {
                 framect = 0;
-                CommandList.Remove(CommandList[0]);
+                lock (CommandList)
+                    if (CommandList.Count > 0)
+                        CommandList.Remove(CommandList[0]);
             }
 
 
@@ -602,7 +613,8 @@ namespace selbevex
             }
 
 
-            sendBinary = StringToBinary(CommandList[0]);
+            lock (CommandList)
+                sendBinary = CommandList.Count > 0 ? StringToBinary(CommandList[0]) : "";
             string s = sendBinary.Trim();
 
             if (string.IsNullOrEmpty(s))

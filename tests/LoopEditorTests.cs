@@ -129,7 +129,8 @@ namespace selbevex.Tests
             // Rows of a copy that would land below the last channel are left out.
             fixture.AddChannel("DEMO_bass");
             var song = Song;
-            new SongUtilities().PasteOverwrite(ref song, new SongUtilities().MakeCopyBuffer(Song, 0, 1, 1, 2), 8, 2);
+            var utilities = new SongUtilities();
+            utilities.PasteOverwrite(ref song, utilities.MakeCopyBuffer(Song, 0, 1, 1, 2), 8, 2);
             Assert.Equal(new[] { 8, 9 }, Enumerable.Range(0, 12).Where(x => Song.SafeGetBlock(x, 2)?.Loop != null));
 
             // The copy buffer keeps what was copied, not the song's blocks.
@@ -209,7 +210,8 @@ namespace selbevex.Tests
             {
                 Sequencer.CursY = row;
                 fixture.Frame(new KeyboardState(key, Keys.I));
-                Assert.Equal("Add Channel", Assert.IsType<ContextMenu>(ScreenManager.Top).Model.ContextMenuItems.Last().Text);
+                var items = Assert.IsType<ContextMenu>(ScreenManager.Top).Model.ContextMenuItems.Select(x => x.Text);
+                Assert.Equal(new[] { "Add Channel" }, items.Where(x => x.Contains("Channel")));
                 ScreenManager.RemoveAllMenus();
                 fixture.Frame(new KeyboardState());
             }

@@ -146,7 +146,7 @@ namespace selbevex.Tests
             var raw = Path.GetTempFileName();
             var ogg = Path.GetTempFileName();
             File.WriteAllBytes(raw, pcm.SelectMany(BitConverter.GetBytes).ToArray());
-            new AudioCore(game, 0, doNotPlay: true).ConvertPCMToMp3(raw, ogg);
+            new AudioCore(game, 0, doNotPlay: true).ConvertPCMToOgg(raw, ogg);
             using (var reader = new VorbisReader(ogg))
             {
                 Assert.Equal(2, reader.Channels);

@@ -100,13 +100,13 @@ namespace dorvezo.AudioEngine
         /// Produces an Ogg Vorbis stream. The input must be in the raw format that RenderSongToPCM
         /// writes.
         /// </summary>
-        public void ConvertPCMToMp3(string wav, string mp3)
+        public void ConvertPCMToOgg(string pcm, string ogg)
         {
             using (new ProgressInstance {Text = "Converting to Ogg", MaxValue = 100})
             {
                 var nsamples = 1024;
-                using var fs=new FileStream(wav,FileMode.Open,FileAccess.Read );
-                using var os=new FileStream(mp3,FileMode.Create,FileAccess.Write );
+                using var fs=new FileStream(pcm,FileMode.Open,FileAccess.Read );
+                using var os=new FileStream(ogg,FileMode.Create,FileAccess.Write );
                 var info=VorbisInfo.InitVariableBitRate(2,44100,0.1f);
                 var os2 = new OggStream(new Random().Next());
                 var com=new Comments();

@@ -51,7 +51,7 @@ namespace dorvezo.Screens.Menus
             var pcm = Path.GetTempFileName();
             var audioCore = new AudioCore(game, 0, doNotPlay: true);
             audioCore.RenderSongToPCM(pcm);
-            audioCore.ConvertPCMToMp3(pcm, fileDialog.FileName);
+            audioCore.ConvertPCMToOgg(pcm, fileDialog.FileName);
             File.Delete(pcm);
             Messaging.NewMessage("Exported", fileDialog.FileName, AlertTypes.saxamaboom);
         }

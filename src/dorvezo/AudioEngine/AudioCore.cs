@@ -43,10 +43,9 @@ namespace dorvezo.AudioEngine
             this.game = game;
             MasterSong = game.MasterSong;
             NGPackStorage = game.NGPackStorage;
-            bufferSize = 1024 * 8;
             // Four times the block's sample count. MixDown makes bufferSize/2 interleaved shorts,
             // which is one block of stereo frames.
-            bufferSize = dorvezo.Helpers.MathHelpers.BpmToSamples(MasterSong.BPM) * 4;
+            bufferSize = MathHelpers.BpmToSamples(MasterSong.BPM) * 4;
             this.dse = dynamicSoundEffectInstance;
             if (!doNotPlay)
             {
@@ -91,8 +90,8 @@ namespace dorvezo.AudioEngine
                 }
 
                 // 705600 bytes are 4 seconds of silence at 44100 Hz × 2 channels × 2 bytes.
-                var more = new byte[705600];
-                fs.Write(more, 0, more.Length);
+                var silence = new byte[705600];
+                fs.Write(silence, 0, silence.Length);
             }
         }
 
@@ -191,11 +190,10 @@ namespace dorvezo.AudioEngine
                 channel.EchoCacheLeft = null;
                 channel.EchoCacheRight = null;
             }
-            bufferSize = 1024 * 8;
             // Four times the block's sample count. MixDown makes bufferSize/2 interleaved shorts,
             // which is one block of stereo frames. In mono it makes bufferSize/4, the same length
             // as the one-side block GetLoop returns.
-            bufferSize = dorvezo.Helpers.MathHelpers.BpmToSamples(MasterSong.BPM) * 4;
+            bufferSize = MathHelpers.BpmToSamples(MasterSong.BPM) * 4;
             if (!doNotPlay)
             {
                 dse = new Microsoft.Xna.Framework.Audio.DynamicSoundEffectInstance(44100, Microsoft.Xna.Framework.Audio.AudioChannels.Stereo);
@@ -278,12 +276,12 @@ namespace dorvezo.AudioEngine
                 if (this.dse != null)
                 {
                     // Keeps up to four buffers queued ahead of the player.
-                    while (dse.PendingBufferCount < 4 && this.running)
+                    while (dse.PendingBufferCount < SubBuffers && this.running)
                     {
-                        var asdf = PopulateBuffer();
-                        if (asdf.Length > 0)
+                        var buffer = PopulateBuffer();
+                        if (buffer.Length > 0)
                         {
-                            dse.SubmitBuffer(asdf);
+                            dse.SubmitBuffer(buffer);
                         }
                         else
                         {
@@ -318,10 +316,10 @@ namespace dorvezo.AudioEngine
         }
 
         /// <summary>
-        /// xx is the block index. For the master channel, the source is GetBuffer's mix of every
+        /// position is the block index. For the master channel, the source is GetBuffer's mix of every
         /// other channel for this side, so this call recurses into GetLoop once per channel.
         /// </summary>
-        public short[] GetLoop(SongData song, SongData.Channel channel, int xx, SongData.Channel yy, NGLoopModel.ChannelRequired channelRequired)
+        public short[] GetLoop(SongData song, SongData.Channel channel, int position, SongData.Channel blockChannel, NGLoopModel.ChannelRequired channelRequired)
         {
             using (new BenchMark("", "GetLoop"))
             {
@@ -329,11 +327,11 @@ namespace dorvezo.AudioEngine
                 {
                     short[] sample = new short[MathHelpers.BpmToSamples(song.BPM)];
                     // Mixer block data
-                    var mixerBlockData = song.SafeGetBlock(xx, yy);
+                    var mixerBlockData = song.SafeGetBlock(position, blockChannel);
                     short[] loop;
                     if (channel.IsMaster)
                     {
-                        loop = GetBuffer(xx, channelRequired);
+                        loop = GetBuffer(position, channelRequired);
                     }
                     else
                     {
@@ -355,7 +353,7 @@ namespace dorvezo.AudioEngine
 
                     // The result may differ from one block in length. Extra samples are dropped
                     // below, and a short result leaves the tail silent.
-                    var newData = GetAutomatedShortArray(song, xx, channel, false, channelRequired, loop);
+                    var newData = GetAutomatedShortArray(song, position, channel, false, channelRequired, loop);
 
                     if (newData != null && newData.Length > 1)
                     {
@@ -376,7 +374,7 @@ namespace dorvezo.AudioEngine
                     {
                         // Peaks are cached per block and side, for example "5_Left", and computed
                         // only once. Only the second constructor clears them.
-                        var key = xx + "_" + channelRequired.ToString();
+                        var key = position + "_" + channelRequired.ToString();
                         if (!channel.Peaks.ContainsKey(key))
                         {
                             // Each block has 4096 peaks, each taken over an even-sized slice. For
@@ -445,14 +443,14 @@ namespace dorvezo.AudioEngine
                 {
                     // This unmodified copy goes to every effect, while sample carries each
                     // effect's output into the next one.
-                    var eidt = new short[sample.Length];
-                    Buffer.BlockCopy(sample, 0, eidt, 0, sample.Length * 2);
-                    // must force 4 here because sample array can change length (BUGFIX)
+                    var original = new short[sample.Length];
+                    Buffer.BlockCopy(sample, 0, original, 0, sample.Length * 2);
+                    // must force 4 here because sample array can change length
                     for (var j = 0; j < 4; j++)
                     {
                         // Aggregate runs immediately, so each lambda sees its own slice's j.
                         sample = blockData.SliceModel[j].TriggerFx.Aggregate(sample,
-                            (current, data) => game.TriggerFXManager.RunFX(data.Id, data.Param, j, current, eidt));
+                            (current, data) => game.TriggerFXManager.RunFX(data.Id, data.Param, j, current, original));
                     }
                 }
             }
@@ -461,18 +459,18 @@ namespace dorvezo.AudioEngine
             if (sample == null) sample = new short[samples];
             var sampleLen = sample.Length;
             var timestamp = -1;
-            float AUTO_VU = 0f;
-            float AUTO_VOLUME = 0f;
-            float AUTO_FX = 0f;
-            float AUTO_DELAY_DEPTH = 0f;
-            var HiFi_VU = float.MinValue;
-            var HiFi_VOLUME = float.MinValue;
-            var HiFi_FX = float.MinValue;
-            var HiFi_DELAY_DEPTH = float.MinValue;
-            var nextHiFi_VU = float.MinValue;
-            var nextHiFi_VOLUME = float.MinValue;
-            var nextHiFi_FX = float.MinValue;
-            var nextHiFi_DELAY_DEPTH = float.MinValue;
+            float autoVolume = 0f;
+            float autoEcho = 0f;
+            float autoBlue = 0f;
+            float autoRed = 0f;
+            var stepVolume = float.MinValue;
+            var stepEcho = float.MinValue;
+            var stepBlue = float.MinValue;
+            var stepRed = float.MinValue;
+            var nextStepVolume = float.MinValue;
+            var nextStepEcho = float.MinValue;
+            var nextStepBlue = float.MinValue;
+            var nextStepRed = float.MinValue;
             for (var i = 0; i < sampleLen; i++)
             {
                 var samplePosition = i;
@@ -485,54 +483,54 @@ namespace dorvezo.AudioEngine
                 if (newtimestamp != timestamp)
                 {
                     timestamp = newtimestamp;
-                    HiFi_VU = GetAutomationValue(blockData, (int)newtimestamp, 0);
-                    HiFi_VOLUME = GetAutomationValue(blockData, (int)newtimestamp, 3);
-                    HiFi_FX = 1 - GetAutomationValue(blockData, (int)newtimestamp, 2);
-                    HiFi_DELAY_DEPTH = 1 - GetAutomationValue(blockData, (int)newtimestamp, 1);
+                    stepVolume = GetAutomationValue(blockData, newtimestamp, 0);
+                    stepEcho = GetAutomationValue(blockData, newtimestamp, 3);
+                    stepBlue = 1 - GetAutomationValue(blockData, newtimestamp, 2);
+                    stepRed = 1 - GetAutomationValue(blockData, newtimestamp, 1);
                     var next = newtimestamp + 1;
                     if (next > 128)
                         next = 128;
-                    nextHiFi_VU = GetAutomationValue(blockData, next, 0);
-                    nextHiFi_VOLUME = GetAutomationValue(blockData, next, 3);
-                    nextHiFi_FX = 1 - GetAutomationValue(blockData, next, 2);
-                    nextHiFi_DELAY_DEPTH = 1 - GetAutomationValue(blockData, next, 1);
-                    // The AUTO_* values are locals starting at 0. Snapping them at step 0 stops
+                    nextStepVolume = GetAutomationValue(blockData, next, 0);
+                    nextStepEcho = GetAutomationValue(blockData, next, 3);
+                    nextStepBlue = 1 - GetAutomationValue(blockData, next, 2);
+                    nextStepRed = 1 - GetAutomationValue(blockData, next, 1);
+                    // The auto* values are locals starting at 0. Snapping them at step 0 stops
                     // the smoothed values from gliding up from 0 each block.
                     if (newtimestamp == 0)
                     {
-                        AUTO_VU = HiFi_VU;
-                        AUTO_VOLUME = HiFi_VOLUME;
-                        AUTO_FX = HiFi_FX;
-                        AUTO_DELAY_DEPTH = HiFi_DELAY_DEPTH;
+                        autoVolume = stepVolume;
+                        autoEcho = stepEcho;
+                        autoBlue = stepBlue;
+                        autoRed = stepRed;
                     }
                 }
                 var lerpParam = .0025f;
-                // After a block with no loop the glide is off. Otherwise FX and delay depth move
+                // After a block with no loop the glide is off. Otherwise red and blue move
                 // 0.25% toward their target per sample, a time constant of about 400 samples.
                 if (lastBlockData?.Loop == null) lerpParam = 1f;
-                AUTO_VU = MathHelper.Lerp(HiFi_VU, nextHiFi_VU, interp);
-                AUTO_DELAY_DEPTH = MathHelper.Lerp(AUTO_DELAY_DEPTH, MathHelper.Lerp(HiFi_DELAY_DEPTH, nextHiFi_DELAY_DEPTH, interp), lerpParam);
-                AUTO_FX = MathHelper.Lerp(AUTO_FX, MathHelper.Lerp(HiFi_FX, nextHiFi_FX, interp), lerpParam);
-                AUTO_VOLUME = MathHelper.Lerp(HiFi_VOLUME, nextHiFi_VOLUME, interp);
+                autoVolume = MathHelper.Lerp(stepVolume, nextStepVolume, interp);
+                autoRed = MathHelper.Lerp(autoRed, MathHelper.Lerp(stepRed, nextStepRed, interp), lerpParam);
+                autoBlue = MathHelper.Lerp(autoBlue, MathHelper.Lerp(stepBlue, nextStepBlue, interp), lerpParam);
+                autoEcho = MathHelper.Lerp(stepEcho, nextStepEcho, interp);
 
                 float LowPassMaxVolume = 1f;
                 float HighPassMaxVolume = 1f;
-                // Filters run when the block has a loop, when echo, FX or delay depth is above 0,
+                // Filters run when the block has a loop, when echo, red or blue is above 0,
                 // at step 0, or in step 127. Otherwise only GlobalAmp is applied.
-                if (!((blockData?.Loop == null) && !(AUTO_VOLUME > 0 || AUTO_DELAY_DEPTH > 0 || AUTO_FX > 0) && newtimestamp != 0) || newtimestamp > 126)
+                if (!((blockData?.Loop == null) && !(autoEcho > 0 || autoRed > 0 || autoBlue > 0) && newtimestamp != 0) || newtimestamp > 126)
                 {
                     for (var j = 0; j < 2; j++)
                     {
                         var mod = redFilter;
-                        var mVal = AUTO_DELAY_DEPTH;
+                        var mVal = autoRed;
                         if (j == 1)
                         {
                             mod = blueFilter;
-                            mVal = AUTO_FX;
+                            mVal = autoBlue;
                         }
                         // This pass only sets the filter parameters and the rate-crush read index,
-                        // so both slots have them before any sample is read. Red uses delay depth
-                        // and blue uses FX. A closed slot leaves a filter it shares with the other
+                        // so both slots have them before any sample is read. Red uses lane 1
+                        // and blue lane 2. A closed slot leaves a filter it shares with the other
                         // slot alone.
                         if (mVal <= 0) continue;
                         switch (mod)
@@ -581,7 +579,7 @@ namespace dorvezo.AudioEngine
                                 int sampleRate = (int)(32f * mVal);
                                 if (sampleRate > 0)
                                 {
-                                    samplePosition = (int)i / sampleRate;
+                                    samplePosition = i / sampleRate;
                                     samplePosition *= sampleRate;
                                 }
                                 break;
@@ -590,15 +588,15 @@ namespace dorvezo.AudioEngine
 
                     // An index below i returns output this loop has already written back.
                     calcSample = (short)(sample[samplePosition] * GlobalAmp);
-                    calcSample = (short)(calcSample * AUTO_VU);
+                    calcSample = (short)(calcSample * autoVolume);
                     for (var j = 0; j < 2; j++)
                     {
                         var mod = redFilter;
-                        var mVal = AUTO_DELAY_DEPTH;
+                        var mVal = autoRed;
                         if (j == 1)
                         {
                             mod = blueFilter;
-                            mVal = AUTO_FX;
+                            mVal = autoBlue;
                         }
                         if (mVal > 0)
                         {
@@ -647,7 +645,7 @@ namespace dorvezo.AudioEngine
                         }
                     }
                 }
-                if (AUTO_VOLUME > 0f)
+                if (autoEcho > 0f)
                 {
                     short echoData = 0;
                     var echoPosition = i - echoDecaySamples;
@@ -676,10 +674,10 @@ namespace dorvezo.AudioEngine
                     else
                     {
                         // This reads output already written for this block, so repeats feed back
-                        // and shrink by 0.8 × AUTO_VOLUME each pass.
+                        // and shrink by 0.8 × autoEcho each pass.
                         echoData = sample[echoPosition];
                     }
-                    calcSample += (short)(echoData * AUTO_VOLUME * .8f);
+                    calcSample += (short)(echoData * autoEcho * .8f);
                 }
                 sample[i] = calcSample;
             }
@@ -716,17 +714,17 @@ namespace dorvezo.AudioEngine
                     MasterSong.CalculateVertex(block, automationType);
                 block.AutomationSystem[automationType].VertexValid = true;
             }
-            var oth = block.AutomationSystem[automationType].AutomationPointData[pos].Y;
+            var level = block.AutomationSystem[automationType].AutomationPointData[pos].Y;
             // Cubing shapes the curve (0.5 becomes 0.125) before the clamp to 0..1. Type 0 is
             // boosted afterwards and may exceed 1.
-            var oth2 = oth * oth * oth;
-            if (oth2 < 0) oth2 = 0;
-            if (oth2 > 1) oth2 = 1;
+            var shaped = level * level * level;
+            if (shaped < 0) shaped = 0;
+            if (shaped > 1) shaped = 1;
             if (automationType == 0)
             {
-                oth2 *= game.StaticVolumeBoost;
+                shaped *= game.StaticVolumeBoost;
             }
-            return oth2;
+            return shaped;
         }
 
         private void SetPeaks(SongData.Channel aeChannel, StereoBuffer buffer)
@@ -761,12 +759,10 @@ namespace dorvezo.AudioEngine
         /// </summary>
         public void GetPeaks(SongData.Channel channel)
         {
-            var timeStarted = PlaybackStartedTime;
-            var timeElapsed = DateTime.Now - timeStarted;
+            var timeElapsed = DateTime.Now - PlaybackStartedTime;
             var minutes = timeElapsed.TotalMinutes;
             var currentSongPosition = minutes * game.MasterSong.BPM;
-            var localBpmMarkers = currentSongPosition / 4;
-            var songProgressionPosition = localBpmMarkers;
+            var songProgressionPosition = currentSongPosition / 4;
             var songPosition = (int)Math.Floor(songProgressionPosition);
             var songPositionInterp = (float)(songProgressionPosition - songPosition);
             var currentPosition = songPosition % MasterSong.SongLength;

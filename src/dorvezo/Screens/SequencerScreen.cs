@@ -175,15 +175,15 @@ namespace dorvezo.Screens
                 //number of columns in that width
                 float columnsInsequencerWidth = playbackHeaderFirstX / horizontalSliceFullWidth;
 
-                //how many slices does it take to fill that (four per column)
-                float slicesNeededToFillPanelWidth = columnsInsequencerWidth * 4;
+                //how many beats does it take to fill that (four per column)
+                float beatsNeededToFillPanelWidth = columnsInsequencerWidth * 4;
 
-                //transform slices into beats, becuase standard for timing music is beats and bars and this is a similar unit.
-                float beatsNeededToFillPanelWidth = slicesNeededToFillPanelWidth / game.MasterSong.BPM; //this now returns how many beats it should take to fill between the cursor and the song panel edge, at BPM pace.
+                //transform beats into minutes at the song's BPM.
+                float minutesToFillPanelWidth = beatsNeededToFillPanelWidth / game.MasterSong.BPM; //this now returns how many minutes it should take to fill between the cursor and the song panel edge, at BPM pace.
 
                 //convert elapsed time into beats
-                double hoursPassed = timeDifferenceFromStart.TotalMinutes * game.MasterSong.BPM; //beats passed so far, according to BPM.
-                double barsPassed = hoursPassed / 4f; //returns number of bars passed, four beats to a bar.
+                double beatsPassed = timeDifferenceFromStart.TotalMinutes * game.MasterSong.BPM; //beats passed so far, according to BPM.
+                double barsPassed = beatsPassed / 4f; //returns number of bars passed, four beats to a bar.
 
 
 
@@ -191,7 +191,7 @@ namespace dorvezo.Screens
                 float pixelsOfScroll = (float)(barsPassed * horizontalSliceFullWidth); //barsPassed * Width In Pixels of A Bar. Returns the number of pixels that scroll named barsPassed represents.
 
                 // if what has passed is shorter than the actual visible width of the seqeuncer
-                if (timeDifferenceFromStart < TimeSpan.FromMinutes(beatsNeededToFillPanelWidth))
+                if (timeDifferenceFromStart < TimeSpan.FromMinutes(minutesToFillPanelWidth))
                 {
                     // Phase one: the line moves from the header edge by one column width per bar.
                     // With rightEdge 1280, header 80, column width 100 and BPM 120, the middle is
@@ -205,9 +205,9 @@ namespace dorvezo.Screens
                     // Phase two: only time beyond the phase-one threshold counts toward scrolling.
                     // Scrolling therefore starts from column 0 at the moment the line stops, with
                     // no jump.
-                    timeDifferenceFromStart -= TimeSpan.FromMinutes(beatsNeededToFillPanelWidth);
-                    hoursPassed = timeDifferenceFromStart.TotalMinutes * game.MasterSong.BPM;
-                    barsPassed = hoursPassed / 4f;
+                    timeDifferenceFromStart -= TimeSpan.FromMinutes(minutesToFillPanelWidth);
+                    beatsPassed = timeDifferenceFromStart.TotalMinutes * game.MasterSong.BPM;
+                    barsPassed = beatsPassed / 4f;
 
                     playLineX = (int)(playbackHeaderFirstX + horizontalScrollOffset);
                     // get whole amount of scorll
@@ -427,8 +427,7 @@ namespace dorvezo.Screens
                                 if (outPack != null)
                                 {
                                     // Get the actual loop to render
-                                    NGPackStorage.NGLoopModel outLoopToRender = outPack.Loops.FirstOrDefault(x => x.Id == block.Loop);
-                                    outLoop = outLoopToRender;
+                                    outLoop = outPack.Loops.FirstOrDefault(x => x.Id == block.Loop);
 
                                     if (outLoop != null)
                                     {
@@ -514,17 +513,17 @@ namespace dorvezo.Screens
 
                                         if (slice.TriggerFx.Count > 0)
                                         {
-                                            int offsetShit = cursorSelectedAreaRectangle.X + (i * eachWidth);
+                                            int effectX = cursorSelectedAreaRectangle.X + (i * eachWidth);
                                             // Effects are stacked top to bottom with an equal
                                             // share of the cell height each. With 64 px and 3
                                             // effects each gets 21 px, and the last pixel row is
                                             // left empty.
-                                            int offsetHeightShit = cursorSelectedAreaRectangle.Height / slice.TriggerFx.Count;
-                                            int offsetYHeightShit = 0;
+                                            int effectHeight = cursorSelectedAreaRectangle.Height / slice.TriggerFx.Count;
+                                            int effectY = 0;
                                             int count = 0;
                                             foreach (TriggerFXData fxd in slice.TriggerFx)
                                             {
-                                                Rectangle effectSliceRect = new Rectangle(offsetShit, offsetYHeightShit + cursorSelectedAreaRectangle.Y, eachWidth, offsetHeightShit);
+                                                Rectangle effectSliceRect = new Rectangle(effectX, effectY + cursorSelectedAreaRectangle.Y, eachWidth, effectHeight);
                                                 // The default colour is green; Pitch and Time
                                                 // effects get their own colours.
                                                 Color outFXColor = new Color(25, 229, 36);
@@ -590,7 +589,7 @@ namespace dorvezo.Screens
                                                     }
                                                 }
 
-                                                offsetYHeightShit += offsetHeightShit;
+                                                effectY += effectHeight;
 
                                                 count++;
                                             }
@@ -657,8 +656,8 @@ namespace dorvezo.Screens
             {
                 // Cursors
                 BlockData block = game.MasterSong.SafeGetBlock(CursX, CursY);
-                int heightious = (int)channelHeightWithZoom;
-                int offsetyious = 0;
+                int cursorHeight = (int)channelHeightWithZoom;
+                int cursorOffsetY = 0;
                 if (block != null)
                 {
                     // The sub-position is range-checked before indexing the four SliceModel
@@ -672,8 +671,8 @@ namespace dorvezo.Screens
                             {
                                 // The cursor height matches one stacked effect, and
                                 // TriggerFxYCursor picks which one.
-                                heightious = (int)(channelHeightWithZoom / (float)smodel.TriggerFx.Count);
-                                offsetyious = heightious * TriggerFxYCursor;
+                                cursorHeight = (int)(channelHeightWithZoom / smodel.TriggerFx.Count);
+                                cursorOffsetY = cursorHeight * TriggerFxYCursor;
                             }
 
                             // A Y cursor equal to the effect count is the slot after the last
@@ -682,22 +681,22 @@ namespace dorvezo.Screens
                             // row.
                             if (this.TriggerFxYCursor == smodel.TriggerFx.Count && smodel.TriggerFx.Count > 0)
                             {
-                                heightious = 8;
-                                offsetyious = (int)(channelHeightWithZoom + lineThickness - 8);
+                                cursorHeight = 8;
+                                cursorOffsetY = (int)(channelHeightWithZoom + lineThickness - 8);
                             }
                         }
                     }
                 }
 
-                cursorRectangle = new Rectangle((int)(horizontalScrollOffset + (highLightX * horizontalSliceFullWidth) + (int)(cursXSubPos * (horizontalSliceFullWidth / 4f)) + 1), (int)(headerSize + (channelHeightWithZoom + lineThickness) * highLightY + offsetyious), (int)(horizontalSliceFullWidth - 2) / 4, (int)heightious);
+                cursorRectangle = new Rectangle((int)(horizontalScrollOffset + (highLightX * horizontalSliceFullWidth) + (int)(cursXSubPos * (horizontalSliceFullWidth / 4f)) + 1), (int)(headerSize + (channelHeightWithZoom + lineThickness) * highLightY + cursorOffsetY), (int)(horizontalSliceFullWidth - 2) / 4, cursorHeight);
                 spriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.15f);
                 spriteBatch.DrawBox(cursorRectangle, Color.Cyan * 0.75f);
                 spriteBatch.DrawBox(new Rectangle(cursorRectangle.X + 1, cursorRectangle.Y + 1, cursorRectangle.Width - 2, cursorRectangle.Height - 2), Color.Cyan * 0.5f);
 
                 // Mouse
                 block = game.MasterSong.SafeGetBlock(MouseCursX, MouseCursY);
-                heightious = (int)channelHeightWithZoom;
-                offsetyious = 0;
+                cursorHeight = (int)channelHeightWithZoom;
+                cursorOffsetY = 0;
                 if (block != null)
                 {
                     if (MouseCursXSub > -1 && MouseCursXSub < 4)
@@ -707,20 +706,20 @@ namespace dorvezo.Screens
                         {
                             if (smodel.TriggerFx.Count > 0)
                             {
-                                heightious = (int)(channelHeightWithZoom / (float)smodel.TriggerFx.Count);
-                                offsetyious = heightious * MouseTriggerFxYCursor;
+                                cursorHeight = (int)(channelHeightWithZoom / smodel.TriggerFx.Count);
+                                cursorOffsetY = cursorHeight * MouseTriggerFxYCursor;
                             }
 
                             if (MouseTriggerFxYCursor == smodel.TriggerFx.Count && smodel.TriggerFx.Count > 0)
                             {
-                                heightious = 8;
-                                offsetyious = (int)(channelHeightWithZoom + lineThickness - 8);
+                                cursorHeight = 8;
+                                cursorOffsetY = (int)(channelHeightWithZoom + lineThickness - 8);
                             }
                         }
                     }
                 }
 
-                cursorRectangle = new Rectangle((int)(channelHeaderWidthZoom + ((MouseCursX - XScrollOffset) * horizontalSliceFullWidth) + (int)(MouseCursXSub * (horizontalSliceFullWidth / 4f)) + 1), (int)(headerSize + (MouseCursY - YScrollOffset) * (channelHeightWithZoom + lineThickness) + offsetyious), (int)(horizontalSliceFullWidth - 2) / 4, (int)heightious);
+                cursorRectangle = new Rectangle((int)(channelHeaderWidthZoom + ((MouseCursX - XScrollOffset) * horizontalSliceFullWidth) + (int)(MouseCursXSub * (horizontalSliceFullWidth / 4f)) + 1), (int)(headerSize + (MouseCursY - YScrollOffset) * (channelHeightWithZoom + lineThickness) + cursorOffsetY), (int)(horizontalSliceFullWidth - 2) / 4, cursorHeight);
                 spriteBatch.Draw(game.pixel, cursorRectangle, Color.White * 0.15f);
                 spriteBatch.DrawBox(cursorRectangle, Color.Purple * 0.75f);
                 spriteBatch.DrawBox(new Rectangle(cursorRectangle.X + 1, cursorRectangle.Y + 1, cursorRectangle.Width - 2, cursorRectangle.Height - 2), Color.Purple * 0.5f);
@@ -790,7 +789,7 @@ namespace dorvezo.Screens
                                     int maxXScrollRect = cursorSelectedAreaRectangle.Right;
                                     if (maxXScrollRect > game.rightEdge)
                                     {
-                                        maxXScrollRect = (int)game.rightEdge - 32;
+                                        maxXScrollRect = game.rightEdge - 32;
 
                                     }
 
@@ -838,7 +837,7 @@ namespace dorvezo.Screens
             if (Mode == SequencerMode.PlayBack)
             {
                 // The 3 px line is centred on playLineX.
-                spriteBatch.Draw(game.pixel, new Rectangle((int)playLineX - 1, 0, 3, game.bottomEdge), Color.Red);
+                spriteBatch.Draw(game.pixel, new Rectangle(playLineX - 1, 0, 3, game.bottomEdge), Color.Red);
             }
 
             // Headers are drawn after the grid so they cover cells that scrollOffset pushes left

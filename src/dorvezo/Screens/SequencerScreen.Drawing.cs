@@ -15,7 +15,7 @@ namespace dorvezo.Screens
 {
     public partial class SequencerScreen : IInputableScreen
     {
-        private void DrawAutomationSelection(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float chas)
+        private void DrawAutomationSelection(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float xOffset)
         {
             if (Mode == SequencerMode.AutomationEditor || Mode == SequencerMode.TriggerFxEditor)
             {
@@ -32,10 +32,10 @@ namespace dorvezo.Screens
                         heightMultiplier = (AutomationSelectEnd.Y+1 - AutomationSelectStart.Y);
                     }
 
-                    // X starts at the grid's left edge chas, moves by whole slices from the scroll
+                    // X starts at the grid's left edge xOffset, moves by whole slices from the scroll
                     // offset, then by quarter slices for the sub-offset. Width is the count of
                     // quarter slices between start and end, so equal start and end draws nothing.
-                    Rectangle selectionDrawRectangle = new Rectangle((int)(chas + (AutomationSelectStart.X - XScrollOffset) * actualSliceWidth + (int)((AutomationSelectStart.Xsub)* (actualSliceWidth / 4f)) + 1), (int)(headerSize + (AutomationSelectStart.Y - YScrollOffset) * (actualChannelHeight + channelGap)), (int)((actualSliceWidth / 4f) * widthMultiplier),  (int)((actualChannelHeight + channelGap) * heightMultiplier));
+                    Rectangle selectionDrawRectangle = new Rectangle((int)(xOffset + (AutomationSelectStart.X - XScrollOffset) * actualSliceWidth + (int)((AutomationSelectStart.Xsub)* (actualSliceWidth / 4f)) + 1), (int)(headerSize + (AutomationSelectStart.Y - YScrollOffset) * (actualChannelHeight + channelGap)), (int)((actualSliceWidth / 4f) * widthMultiplier),  (int)((actualChannelHeight + channelGap) * heightMultiplier));
                    
 
                     // These four rectangles dim everything except the selection: left of it, right
@@ -90,28 +90,28 @@ namespace dorvezo.Screens
                 if (block?.Pack != null && block.Loop != null)
                 {
                     // Channel format names are matched case-insensitively.
-                    var channelFormat = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[CursY].ChannelFormat?.ToLower());
-                    var channelType = channelFormat?.Packs.FirstOrDefault(x => x.PackId == block.Pack);
-                    var pack = channelType?.Loops.FirstOrDefault(x => x.Id == block.Loop);
-                    if (pack != null)
+                    var channelType = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == game.MasterSong.OrderedChannels[CursY].ChannelFormat?.ToLower());
+                    var pack = channelType?.Packs.FirstOrDefault(x => x.PackId == block.Pack);
+                    var loop = pack?.Loops.FirstOrDefault(x => x.Id == block.Loop);
+                    if (loop != null)
                     {
                         // Slice is shown 1-based.
-                        status += $" {pack.PackName} / {pack.Name} ({block.Slice + 1})";
+                        status += $" {loop.PackName} / {loop.Name} ({block.Slice + 1})";
                     }
                 }
             }
             // Stays empty when not signed in, so the right-hand text measures zero width.
-            string authendicateState = "";
+            string authenticationState = "";
             if(game.SelbevexCentral.Authenticated)
             {
-                authendicateState = "Authenticated: "+ game.SelbevexCentral.UserName;
+                authenticationState = "Authenticated: "+ game.SelbevexCentral.UserName;
                 if(game.SelbevexCentral.Online)
                 {
-                    authendicateState += " | Connected";
+                    authenticationState += " | Connected";
                 }
                 else
                 {
-                    authendicateState += " | OFFLINE";
+                    authenticationState += " | OFFLINE";
                 }
             }
             // In mouse mode the text moves 30 px right to leave room for the purple square
@@ -123,12 +123,12 @@ namespace dorvezo.Screens
                 Color col = Color.Purple;
                 spriteBatch.Draw(game.pixel, rec , col);
             }
-            var size = assets.esfont.MeasureString(authendicateState);
+            var size = assets.esfont.MeasureString(authenticationState);
             // Right-aligned with a 5 px margin.
-            spriteBatch.DrawString(assets.esfont, authendicateState, new Vector2(game.rightEdge - 5 - size.X, game.bottomEdge - 27), Color.White);
+            spriteBatch.DrawString(assets.esfont, authenticationState, new Vector2(game.rightEdge - 5 - size.X, game.bottomEdge - 27), Color.White);
         }
 
-        public void DrawAutomationLines(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float chas, int automationType)
+        public void DrawAutomationLines(Game1 game, float actualChannelHeight, float channelGap, int xScrollOffsetForDraw, float actualSliceWidth, float xOffset, int automationType)
         {
             float lineAlpha = 1;
             if (Mode == SequencerMode.PlayBack) lineAlpha = .5f;
@@ -171,7 +171,7 @@ namespace dorvezo.Screens
                             // Adding 0.999999 before truncation rounds the width up, so
                             // neighbouring slices overlap rather than leave a gap. A width of 12.3
                             // becomes 13.
-                            Rectangle drawRect = new Rectangle((int)(chas + (x * actualSliceWidth) - scrollOffset), (int)baseY, (int)(actualSliceWidth + 0.999999f), (int)actualChannelHeight);
+                            Rectangle drawRect = new Rectangle((int)(xOffset + (x * actualSliceWidth) - scrollOffset), (int)baseY, (int)(actualSliceWidth + 0.999999f), (int)actualChannelHeight);
 
                             SongData.BlockData blockData = game.MasterSong.SafeGetBlock(physicalx, y);
                             bool createdCache = false;
@@ -249,7 +249,7 @@ namespace dorvezo.Screens
                         float rectWidth = channelHeaderActualSize;
                         // The volume strip scales with header width: 18 px at a width of 159, 36
                         // px at 318.
-                        float volRecWidth = 18 / (159 / channelHeaderActualSize);
+                        float volRecWidth = 18 / (channelHeaderWidth / channelHeaderActualSize);
                         Rectangle outline = new Rectangle(0, (int)baseY, (int)rectWidth, (int)actualChannelHeight);
                         Color bg = pattern.Color;
                         Rectangle backRectangle = new Rectangle(outline.X, outline.Y, (int)(outline.Width - volRecWidth), outline.Height);
@@ -295,12 +295,12 @@ namespace dorvezo.Screens
                         {
                             // The filled height is Mixer times the row height, measured up from
                             // the bottom. A 60 px row at Mixer 0.5 fills the lower 30 px.
-                            spriteBatch.Draw(game.pixel, new Rectangle(baseRec.X, baseRec.Y + (int)(baseRec.Height - (float)baseRec.Height * songChannel.Mixer), baseRec.Width, (int)(baseRec.Height * songChannel.Mixer)), Color.Green * 0.5f * transp);
+                            spriteBatch.Draw(game.pixel, new Rectangle(baseRec.X, baseRec.Y + (int)(baseRec.Height - baseRec.Height * songChannel.Mixer), baseRec.Width, (int)(baseRec.Height * songChannel.Mixer)), Color.Green * 0.5f * transp);
                         }
 
                         // The 1-pixel level line is drawn in every mode, while the green fill
                         // appears only in mixer mode.
-                        spriteBatch.Draw(game.pixel, new Rectangle(baseRec.X, baseRec.Y + (int)(baseRec.Height - (float)baseRec.Height * songChannel.Mixer), baseRec.Width, 1), Color.White * transp);
+                        spriteBatch.Draw(game.pixel, new Rectangle(baseRec.X, baseRec.Y + (int)(baseRec.Height - baseRec.Height * songChannel.Mixer), baseRec.Width, 1), Color.White * transp);
 
                         spriteBatch.DrawLine(new Vector2(0, baseY), new Vector2(game.rightEdge, baseY), Color.White * 0.25f);
                         spriteBatch.DrawLine(new Vector2(0, baseY + actualChannelHeight), new Vector2(game.rightEdge, baseY + actualChannelHeight), Color.White * 0.15f);

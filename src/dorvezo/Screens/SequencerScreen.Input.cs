@@ -69,23 +69,21 @@ namespace dorvezo.Screens
 
 
 
-            float headerSize2 = channelHeaderWidth * VerticalZoom;
+            float channelHeaderWidthZoom = channelHeaderWidth * VerticalZoom;
 
-            if (mousePos.X < headerSize2 && mousePos.Y > headerSize)
+            if (mousePos.X < channelHeaderWidthZoom && mousePos.Y > headerSize)
             {
 
 
                 float headerFullHeight = channelHeight * VerticalZoom;
                 int gap = 4;
 
-                float sliceWidth2 = sliceWidth * HorizontalZoom;
-
-                Vector2 mousePos2 = mousePos - new Vector2(0, headerSize);
+                Vector2 headerMousePos = mousePos - new Vector2(0, headerSize);
 
                 // Each header row takes channelHeight*VerticalZoom plus a 4-pixel gap. For
                 // example, with row height 60 and mouse Y 130 below the header band, 130/64 floors
                 // to row 2, and the scroll offset is added to that.
-                int mouseOverChannel = (int)Math.Floor((mousePos2.Y / (headerFullHeight + gap))) + YScrollOffset;
+                int mouseOverChannel = (int)Math.Floor((headerMousePos.Y / (headerFullHeight + gap))) + YScrollOffset;
 
                 // If the computed row is past the last channel, the mouse is over the empty space
                 // below the list, and the else branch shows the add-channel button there.
@@ -186,7 +184,7 @@ namespace dorvezo.Screens
                     // header band plus (rows from the scroll offset) times (row height + gap). It
                     // is horizontally centred in the header column.
                     float y = (headerSize + (headerFullHeight * (game.MasterSong.Channels.Count - YScrollOffset)) + (gap * (game.MasterSong.Channels.Count - YScrollOffset)));
-                    Rectangle addChannelRectangle = new Rectangle((int)((headerSize2 / 2f) - (headerFullHeight / 2f)), (int)(y), (int)(headerFullHeight), (int)(headerFullHeight));
+                    Rectangle addChannelRectangle = new Rectangle((int)((channelHeaderWidthZoom / 2f) - (headerFullHeight / 2f)), (int)(y), (int)(headerFullHeight), (int)(headerFullHeight));
 
                     addChanelFloatOver = addChannelRectangle.Contains(mousePos);
 
@@ -572,20 +570,20 @@ namespace dorvezo.Screens
 
             UpdateInputCursorPos(game, inputState);
 
-            float headerSize2 = channelHeaderWidth * VerticalZoom;
+            float channelHeaderWidthZoom = channelHeaderWidth * VerticalZoom;
 
-            if (mousePos.X > headerSize2 && mousePos.Y > headerSize)
+            if (mousePos.X > channelHeaderWidthZoom && mousePos.Y > headerSize)
             {
 
-                Vector2 mousePos2 = mousePos - new Vector2(headerSize2, headerSize);
+                Vector2 gridMousePos = mousePos - new Vector2(channelHeaderWidthZoom, headerSize);
 
                 float headerFullHeight = channelHeight * VerticalZoom;
                 int gap = 4;
 
-                float sliceWidth2 = sliceWidth * HorizontalZoom;
+                float sliceWidthZoom = sliceWidth * HorizontalZoom;
 
-                MouseCursX = (int)Math.Floor(mousePos2.X / sliceWidth2) + XScrollOffset;
-                MouseCursY = (int)Math.Floor(mousePos2.Y / (headerFullHeight + gap)) + YScrollOffset;
+                MouseCursX = (int)Math.Floor(gridMousePos.X / sliceWidthZoom) + XScrollOffset;
+                MouseCursY = (int)Math.Floor(gridMousePos.Y / (headerFullHeight + gap)) + YScrollOffset;
 
                 // The mouse row is clamped to the last channel. Clicking below the list therefore
                 // selects the last channel rather than an invalid row.
@@ -629,9 +627,7 @@ namespace dorvezo.Screens
                 {
                     Vector2 diff = (inputState.CurrentState.MouseState.Position - mouseScrollModeInitialPoint).ToVector2();
 
-                    float headerFullHeight = channelHeight * VerticalZoom;
-
-                    float sliceWidth2 = sliceWidth * HorizontalZoom;
+                    float sliceWidthZoom = sliceWidth * HorizontalZoom;
 
                     if (Math.Abs(diff.X) > 0)
                     {
@@ -640,19 +636,19 @@ namespace dorvezo.Screens
                         // the anchor, and the leftover offset is kept for smooth drawing.
                         scrollOffsetForMiddleButton = (int)(diff.X * -1f);
 
-                        if (scrollOffsetForMiddleButton > sliceWidth2)
+                        if (scrollOffsetForMiddleButton > sliceWidthZoom)
                         {
                             mouseScrollModeInitialPoint = inputState.CurrentState.MouseState.Position;
                             XScrollOffset++;
                             CursX++;
-                            scrollOffsetForMiddleButton -= (int)sliceWidth2;
+                            scrollOffsetForMiddleButton -= (int)sliceWidthZoom;
                         }
-                        if (scrollOffsetForMiddleButton < -sliceWidth2)
+                        if (scrollOffsetForMiddleButton < -sliceWidthZoom)
                         {
                             mouseScrollModeInitialPoint = inputState.CurrentState.MouseState.Position;
                             XScrollOffset--;
                             CursX--;
-                            scrollOffsetForMiddleButton += (int)sliceWidth2;
+                            scrollOffsetForMiddleButton += (int)sliceWidthZoom;
                         }
 
                     }
@@ -740,17 +736,17 @@ namespace dorvezo.Screens
                 // anchor and stretched to include the cursor, so it grows with the cursor. Start
                 // always holds the minimum corner and End the maximum. For example, anchor (5,2)
                 // and cursor (3,4) give Start (3,2) and End (5,4).
-                if (inputState.IsComboButtonDown(new ComboInput { GamePadButton = Buttons.A, Key = Keys.LeftShift, MouseButton = MouseButtons.LeftMouse }) == true && aButtonHeldCount > 30)
+                if (inputState.IsComboButtonDown(new ComboInput { GamePadButton = Buttons.A, Key = Keys.LeftShift, MouseButton = MouseButtons.LeftMouse }) && aButtonHeldCount > 30)
                 {
 
                     SelectStart = InProgressSelectStart;
                     SelectEnd = InProgressSelectEnd;
 
-                    float minX = (float)Math.Min(InProgressSelectStart.X, InProgressSelectEnd.X);
-                    float maxX = (float)Math.Max(InProgressSelectStart.X, InProgressSelectEnd.X);
+                    float minX = Math.Min(InProgressSelectStart.X, InProgressSelectEnd.X);
+                    float maxX = Math.Max(InProgressSelectStart.X, InProgressSelectEnd.X);
 
-                    float minY = (float)Math.Min(InProgressSelectStart.Y, InProgressSelectEnd.Y);
-                    float maxY = (float)Math.Max(InProgressSelectStart.Y, InProgressSelectEnd.Y);
+                    float minY = Math.Min(InProgressSelectStart.Y, InProgressSelectEnd.Y);
+                    float maxY = Math.Max(InProgressSelectStart.Y, InProgressSelectEnd.Y);
 
                     SelectStart = new Vector2(minX, minY);
                     SelectEnd = new Vector2(maxX, maxY);
@@ -774,10 +770,10 @@ namespace dorvezo.Screens
         {
             float gapH = 2.5f * VerticalZoom;
 
-            float lineHeight2 = 18;
+            float lineHeight = 18;
             float longItemWidth = 18;
             float xtraWideItemWidth = 50f;
-            float gooberItemWidth = 82f;
+            float filterItemWidth = 82f;
             float closeItemWidth = 12;
 
             ChannelHeaderRectangles r = new ChannelHeaderRectangles();
@@ -785,40 +781,37 @@ namespace dorvezo.Screens
             float headerFullHeight = channelHeight * VerticalZoom;
             int gap = 4;
 
-            float sliceWidth2 = sliceWidth * HorizontalZoom;
-
             Vector2 channelPos = new Vector2(0, (chanNumber - YScrollOffset) * (headerFullHeight + gap) + headerSize);
 
-            float headerSize2 = channelHeaderWidth * VerticalZoom;
+            float channelHeaderWidthZoom = channelHeaderWidth * VerticalZoom;
 
             // The volume strip is 18 px at a header width of 159 and scales with the header width.
-            // For example, a width of 318 gives 36 px. The integer 159 is divided by a float, so
-            // the result is not truncated.
-            float volumeWidth = (18 / ((159 / headerSize2))) ;
+            // For example, a width of 318 gives 36 px.
+            float volumeWidth = (18 / ((channelHeaderWidth / channelHeaderWidthZoom))) ;
 
 
-            r.VolumeRectangle = new Rectangle((int)(channelPos.X + (headerSize2 - volumeWidth)), (int)(channelPos.Y),
+            r.VolumeRectangle = new Rectangle((int)(channelPos.X + (channelHeaderWidthZoom - volumeWidth)), (int)(channelPos.Y),
                             (int)volumeWidth, (int)(headerFullHeight));
 
             // Offsets and sizes are in unzoomed header pixels scaled by VerticalZoom. The gapH
             // inset trims each button so that neighbouring rows do not touch.
             r.Up = new Rectangle((int)(channelPos.X + 102.5f * VerticalZoom), (int)(channelPos.Y + 2.5f * VerticalZoom + gapH),
-                             (int)(longItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(longItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
             r.Down = new Rectangle((int)(channelPos.X + 102.5f * VerticalZoom), (int)(channelPos.Y + 22.5f * VerticalZoom + gapH),
-                             (int)(longItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(longItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
 
             r.MuteRectangle = new Rectangle((int)(channelPos.X + 17f * VerticalZoom), (int)(channelPos.Y + 42.5f * VerticalZoom + gapH),
-                             (int)(xtraWideItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(xtraWideItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
             r.SoloRectangle = new Rectangle((int)(channelPos.X + 70 * VerticalZoom), (int)(channelPos.Y + 42.5f * VerticalZoom + gapH),
-                             (int)(xtraWideItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(xtraWideItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
 
             r.CloseRectangle = new Rectangle((int)(channelPos.X + 2f * VerticalZoom), (int)(channelPos.Y + 2.5f * VerticalZoom + gapH),
-                             (int)(closeItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(closeItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
 
             r.BlueRectangle = new Rectangle((int)(channelPos.X + 17f * VerticalZoom), (int)(channelPos.Y + 2.5f * VerticalZoom + gapH),
-                             (int)(gooberItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(filterItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
             r.RedRectangle = new Rectangle((int)(channelPos.X + 17f * VerticalZoom), (int)(channelPos.Y + 22.5f * VerticalZoom + gapH),
-                             (int)(gooberItemWidth * VerticalZoom), (int)(lineHeight2 * verticalZoom - gapH));
+                             (int)(filterItemWidth * VerticalZoom), (int)(lineHeight * verticalZoom - gapH));
 
             return r;
         }

@@ -212,7 +212,7 @@ namespace dorvezo.Screens
                 // For a slice 40 pixels wide after zoom, a grid X of 130 gives cell 3. The 10
                 // pixel remainder is 0.25 of the cell, so MouseCursXSub becomes quarter 1 of 0 to
                 // 3.
-                int mouseGridX = ((int)Math.Floor(gridRelativeSpace.X / (float)sliceWidthSized));
+                int mouseGridX = ((int)Math.Floor(gridRelativeSpace.X / sliceWidthSized));
 
                 MouseCursX = mouseGridX + XScrollOffset;
 
@@ -220,9 +220,9 @@ namespace dorvezo.Screens
                 float xWidthOffSized = gridRelativeSpace.X % sliceWidthSized;
 
 
-                float sliceLeftBackward = xWidthOffSized / sliceWidthSized; // in sizo to sizo, 0 = left 1 = right
+                float fractionAcross = xWidthOffSized / sliceWidthSized; // 0 = left, 1 = right
 
-                float mouseCursXFloat = sliceLeftBackward * 4.0f;
+                float mouseCursXFloat = fractionAcross * 4.0f;
                 double mouseCursXFloor = Math.Floor(mouseCursXFloat);
                 MouseCursXSub = (int)mouseCursXFloor;
 
@@ -477,8 +477,8 @@ namespace dorvezo.Screens
                 }
                 // Holding the left trigger switches the sticks, stick clicks and Q/E from
                 // Start/End to AmpStart/AmpEnd. It also blocks the B/R filter speed menu.
-                bool button = inputState.IsComboButtonDown(new ComboInput {GamePadButton = Buttons.LeftTrigger});
-                if (!button)
+                bool leftTriggerHeld = inputState.IsComboButtonDown(new ComboInput {GamePadButton = Buttons.LeftTrigger});
+                if (!leftTriggerHeld)
                     if (
                         inputState.IsComboButtonJustPressed(
                             new ComboInput {GamePadButton = Buttons.B, Key = Keys.R }))
@@ -492,7 +492,7 @@ namespace dorvezo.Screens
                         inputState.CurrentState.GamePadState.ThumbSticks.Left.Y) >
                     0.1f)
                 {
-                    if (button)
+                    if (leftTriggerHeld)
                     {
                         AddVirtualizedAutomationAmpStart(AutomationSelectStart.VirtualizedX, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, GamePadHelper.RampedStick(inputState.CurrentState.GamePadState, GamePadHelper.ThumbStick.Left));
                     }
@@ -509,7 +509,7 @@ namespace dorvezo.Screens
                         inputState.CurrentState.GamePadState.ThumbSticks.Right.Y) >
                     0.1f)
                 {
-                    if (button)
+                    if (leftTriggerHeld)
                     {
                         AddVirtualizedAutomationAmpEnd(AutomationSelectEnd.VirtualizedX - 1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, GamePadHelper.RampedStick(inputState.CurrentState.GamePadState, GamePadHelper.ThumbStick.Right));
                     }
@@ -530,7 +530,7 @@ namespace dorvezo.Screens
                             Key = Keys.Q
                         }))
                 {
-                    if (button)
+                    if (leftTriggerHeld)
                     {
                         var start = GetVirtualizedAutomation(AutomationSelectStart.VirtualizedX, AutomationSelectStart.Y,
                             CurrentAutomationEdit, game.MasterSong).AmpStart;
@@ -552,19 +552,19 @@ namespace dorvezo.Screens
                 if (inputState.IsComboButtonJustPressed(
                     new ComboInput {GamePadButton = Buttons.RightStick, Key = Keys.E}))
                 {
-                    if (button)
+                    if (leftTriggerHeld)
                     {
-                        float start = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y,
+                        float end = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y,
                             CurrentAutomationEdit, game.MasterSong).AmpEnd;
-                        start = NextStep(start, 0.125f);
-                        SetVirtualizedAutomationAmpEnd(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, start);
+                        end = NextStep(end, 0.125f);
+                        SetVirtualizedAutomationAmpEnd(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, end);
                     }
                     else
                     {
-                        float start = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX -1 , AutomationSelectStart.Y,
+                        float end = GetVirtualizedAutomation(AutomationSelectEnd.VirtualizedX -1 , AutomationSelectStart.Y,
                             CurrentAutomationEdit, game.MasterSong).End;
-                        start = NextStep(start, 0.125f);
-                        SetVirtualizedAutomationEnd(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, start);
+                        end = NextStep(end, 0.125f);
+                        SetVirtualizedAutomationEnd(AutomationSelectEnd.VirtualizedX -1, AutomationSelectStart.Y, CurrentAutomationEdit, game.MasterSong, end);
                     }
                     LastRightAutomationAdjusted = DateTime.Now;
                     updatedSong = true;
@@ -657,8 +657,7 @@ namespace dorvezo.Screens
 
             try
             {
-                var automationData = automationSystem.Automation[automationPos];
-                return automationData;
+                return automationSystem.Automation[automationPos];
             }
             catch
             {
@@ -835,10 +834,10 @@ namespace dorvezo.Screens
                 if (xAutomationSelectEnd == null)
                     return xAutomationSelectStart;
 
-                int virtla = xAutomationSelectStart.VirtualizedX;
-                int virtlb = xAutomationSelectEnd.VirtualizedX;
+                int startX = xAutomationSelectStart.VirtualizedX;
+                int endX = xAutomationSelectEnd.VirtualizedX;
 
-                return new AutomationPackedPosition(Math.Min(virtla, virtlb), xAutomationSelectStart.Y);
+                return new AutomationPackedPosition(Math.Min(startX, endX), xAutomationSelectStart.Y);
             }
         }
 
@@ -855,10 +854,10 @@ namespace dorvezo.Screens
                 if (xAutomationSelectEnd == null)
                     return null;
 
-                int virtla = xAutomationSelectStart.VirtualizedX;
-                int virtlb = xAutomationSelectEnd.VirtualizedX;
+                int startX = xAutomationSelectStart.VirtualizedX;
+                int endX = xAutomationSelectEnd.VirtualizedX;
 
-                return new AutomationPackedPosition(Math.Max(virtla, virtlb), Mode == SequencerMode.AutomationEditor ? xAutomationSelectStart.Y : xAutomationSelectEnd.Y);
+                return new AutomationPackedPosition(Math.Max(startX, endX), Mode == SequencerMode.AutomationEditor ? xAutomationSelectStart.Y : xAutomationSelectEnd.Y);
             }
         }
     }

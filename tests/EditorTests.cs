@@ -162,8 +162,8 @@ namespace selbevex.Tests
             Assert.Equal(0.75f, Lane(1).End);
             Assert.Equal(0f, Lane(1).AmpEnd);
 
-            Sequencer.xAutomationSelectStart = new SequencerScreen.AutomationPackedPosition(4, 1);
-            Sequencer.xAutomationSelectEnd = new SequencerScreen.AutomationPackedPosition(5, 1);
+            Sequencer.rawAutomationSelectStart = new SequencerScreen.AutomationPackedPosition(4, 1);
+            Sequencer.rawAutomationSelectEnd = new SequencerScreen.AutomationPackedPosition(5, 1);
             fixture.Press(Keys.C);
             fixture.Choose("Paste Automation");
             Assert.Equal(0.8125f, Lane(4).End);

@@ -432,12 +432,12 @@ namespace dorvezo.Screens
                     // that the end follows the cursor.
                     if (automationSelectHold == 30)
                     {
-                        xAutomationSelectStart = initialAutomationSelectStart;
+                        rawAutomationSelectStart = initialAutomationSelectStart;
                     }
 
                     if (automationSelectHold > 30)
                     {
-                        xAutomationSelectEnd = CurrentAutomationPos;
+                        rawAutomationSelectEnd = CurrentAutomationPos;
                     }
                 }
                 // only listen for Y changes if we aren't automation setting, since we cant change the Y when selecting
@@ -813,8 +813,8 @@ namespace dorvezo.Screens
         /// <summary>
         /// A selection is shown only once both ends exist and it spans at least one cell.
         /// </summary>
-        public bool ShowAutomationSelect => (xAutomationSelectStart != null) &&
-                                            (xAutomationSelectEnd != null) &&
+        public bool ShowAutomationSelect => (rawAutomationSelectStart != null) &&
+                                            (rawAutomationSelectEnd != null) &&
                                             (AutomationSelectStart.VirtualizedX !=
                                              AutomationSelectEnd.VirtualizedX);
 
@@ -828,22 +828,22 @@ namespace dorvezo.Screens
         {
             get
             {
-                if (xAutomationSelectStart == null)
+                if (rawAutomationSelectStart == null)
                     return null;
 
-                if (xAutomationSelectEnd == null)
-                    return xAutomationSelectStart;
+                if (rawAutomationSelectEnd == null)
+                    return rawAutomationSelectStart;
 
-                int startX = xAutomationSelectStart.VirtualizedX;
-                int endX = xAutomationSelectEnd.VirtualizedX;
+                int startX = rawAutomationSelectStart.VirtualizedX;
+                int endX = rawAutomationSelectEnd.VirtualizedX;
 
-                return new AutomationPackedPosition(Math.Min(startX, endX), xAutomationSelectStart.Y);
+                return new AutomationPackedPosition(Math.Min(startX, endX), rawAutomationSelectStart.Y);
             }
         }
 
         /// <summary>
         /// The end takes the larger X and is exclusive. In AutomationEditor mode it uses the
-        /// anchor's row, so the selection stays on one row. It reads xAutomationSelectStart without
+        /// anchor's row, so the selection stays on one row. It reads rawAutomationSelectStart without
         /// a null check, so the anchor must be set whenever the end is. The hold logic keeps this
         /// by setting the anchor on call 30 and the end only after that.
         /// </summary>
@@ -851,13 +851,13 @@ namespace dorvezo.Screens
         {
             get
             {
-                if (xAutomationSelectEnd == null)
+                if (rawAutomationSelectEnd == null)
                     return null;
 
-                int startX = xAutomationSelectStart.VirtualizedX;
-                int endX = xAutomationSelectEnd.VirtualizedX;
+                int startX = rawAutomationSelectStart.VirtualizedX;
+                int endX = rawAutomationSelectEnd.VirtualizedX;
 
-                return new AutomationPackedPosition(Math.Max(startX, endX), Mode == SequencerMode.AutomationEditor ? xAutomationSelectStart.Y : xAutomationSelectEnd.Y);
+                return new AutomationPackedPosition(Math.Max(startX, endX), Mode == SequencerMode.AutomationEditor ? rawAutomationSelectStart.Y : rawAutomationSelectEnd.Y);
             }
         }
     }

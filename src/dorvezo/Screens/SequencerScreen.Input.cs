@@ -43,9 +43,9 @@ namespace dorvezo.Screens
                     RequestedMode = SequencerMode.TriggerFxEditor;
                     // The automation range uses SelectEnd.X + 1, so the column of SelectEnd is
                     // included. A selection of columns 2..4 becomes 2 to 5.
-                    xAutomationSelectStart = new AutomationPackedPosition((int)SelectStart.X,
+                    rawAutomationSelectStart = new AutomationPackedPosition((int)SelectStart.X,
                                                 (int)SelectStart.Y, 0);
-                    xAutomationSelectEnd = new AutomationPackedPosition((int)SelectEnd.X + 1,
+                    rawAutomationSelectEnd = new AutomationPackedPosition((int)SelectEnd.X + 1,
                                                 (int)SelectEnd.Y, 0);
                 }
                 if (inputState.IsKeyboardKeyJustPressed(Keys.F1))
@@ -56,9 +56,9 @@ namespace dorvezo.Screens
                 if (inputState.IsKeyboardKeyJustPressed(Keys.F3))
                 {
                     RequestedMode = SequencerMode.AutomationEditor;
-                    xAutomationSelectStart = new AutomationPackedPosition((int)SelectStart.X,
+                    rawAutomationSelectStart = new AutomationPackedPosition((int)SelectStart.X,
                                                 (int)SelectStart.Y, 0);
-                    xAutomationSelectEnd = new AutomationPackedPosition((int)SelectEnd.X + 1,
+                    rawAutomationSelectEnd = new AutomationPackedPosition((int)SelectEnd.X + 1,
                                                 (int)SelectEnd.Y, 0);
                 }
 

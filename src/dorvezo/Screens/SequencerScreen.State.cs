@@ -72,9 +72,9 @@ namespace dorvezo.Screens
             {
                 CursY = Math.Min(CursY, game.MasterSong.Channels.Count - 1);
                 SelectStart = SelectEnd = InitialSelectStart = InitialSelectEnd = InProgressSelectStart = InProgressSelectEnd = new Vector2(CursX, CursY);
-                xAutomationSelectStart = new AutomationPackedPosition(CursX, CursY, 0);
+                rawAutomationSelectStart = new AutomationPackedPosition(CursX, CursY, 0);
                 initialAutomationSelectStart = new AutomationPackedPosition(CursX, CursY, 0);
-                xAutomationSelectEnd = new AutomationPackedPosition(CursX + 1, CursY, 0);
+                rawAutomationSelectEnd = new AutomationPackedPosition(CursX + 1, CursY, 0);
                 if (CopyBuffer != null && CopyBuffer.Source.Y + CopyBuffer.CopyData.GetLength(1) > game.MasterSong.Channels.Count) CopyBuffer = null;
             }
             shownSong = game.MasterSong;

@@ -164,18 +164,18 @@ namespace dorvezo.Screens
             {
                 automationSelectHold++;
                 // Holding for 30 updates turns a press into a range selection. Until then,
-                // xAutomationSelectStart is left as it was.
+                // rawAutomationSelectStart is left as it was.
                 if (automationSelectHold == 30)
                 {
-                    xAutomationSelectStart = initialAutomationSelectStart;
+                    rawAutomationSelectStart = initialAutomationSelectStart;
                 }
 
                 if (automationSelectHold > 30)
                 {
-                    xAutomationSelectEnd = CurrentAutomationPos;
+                    rawAutomationSelectEnd = CurrentAutomationPos;
                     // The end is pushed one quarter to the right so the selection includes the
                     // quarter under the cursor.
-                    xAutomationSelectEnd.VirtualizedX++; // Looks more accurate.
+                    rawAutomationSelectEnd.VirtualizedX++; // Looks more accurate.
                 }
             }
             
@@ -191,7 +191,7 @@ namespace dorvezo.Screens
                 cursXSubPos = MouseCursXSub;
                 TriggerFxYCursor = MouseTriggerFxYCursor;
                 automationSelectHold = 0;
-                xAutomationSelectStart = null;
+                rawAutomationSelectStart = null;
             }
             else
             {

@@ -101,8 +101,8 @@ namespace dorvezo.Screens
         public AutomationPackedPosition initialAutomationSelectStart;
         private bool editAmpWithMouseModeLeft;
         private bool editAmpWithMouseModeRight;
-        public AutomationPackedPosition xAutomationSelectStart;
-        public AutomationPackedPosition xAutomationSelectEnd;
+        public AutomationPackedPosition rawAutomationSelectStart;
+        public AutomationPackedPosition rawAutomationSelectEnd;
         private bool dragAreaMode;
 
         /// <summary>

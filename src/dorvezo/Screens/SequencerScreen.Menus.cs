@@ -81,9 +81,8 @@ namespace dorvezo.Screens
             ScreenManager.AddScreen(contextMenu);
         }
 
-        private void SetSpeed(Game1 game, int argSpeed)
+        private void SetSpeed(Game1 game, int speed)
         {
-            int speed = argSpeed;
             int pos = 0;
             int onwards = 0;
             // Only speeds 1 and 2 get a step. Every other speed offered by OpenSetFilterSpeed
@@ -200,11 +199,11 @@ namespace dorvezo.Screens
                 {
                     if (!game.MasterSong.OrderedChannels[CursY].IsMaster)
                     {
-                        BlockData derp = game.MasterSong.SafeGetBlock(CursX, CursY);
+                        BlockData currentBlock = game.MasterSong.SafeGetBlock(CursX, CursY);
                         items.Add(new ContextMenu.ContextMenuModel.MenuItem
                         {
                             Text = $"Insert Menu",
-                            Action = () => OpenInsertLoopScreen(game.MasterSong.OrderedChannels[CursY].ChannelFormat, derp?.Pack, derp?.Loop, derp?.Slice, game),
+                            Action = () => OpenInsertLoopScreen(game.MasterSong.OrderedChannels[CursY].ChannelFormat, currentBlock?.Pack, currentBlock?.Loop, currentBlock?.Slice, game),
                             CloseOnAction = true
                         });
                     }
@@ -300,23 +299,23 @@ namespace dorvezo.Screens
         {
             // CursY is read when Okay is pressed, not when the menu opened. Moving the cursor
             // while the dialog is up changes which channel goes.
-            Channel ouch = game.MasterSong.OrderedChannels[CursY];
-            game.MasterSong.Channels.Remove(ouch);
+            Channel channel = game.MasterSong.OrderedChannels[CursY];
+            game.MasterSong.Channels.Remove(channel);
         }
 
         private void MoveChannelDown(Game1 game)
         {
-            var ouch = game.MasterSong.OrderedChannels;
-            if (CursY + 1 < ouch.Count)
+            var channels = game.MasterSong.OrderedChannels;
+            if (CursY + 1 < channels.Count)
             {
                 // The channels trade Position values rather than list slots. The cursor then
                 // follows the moved channel down.
-                var thisPos = ouch[CursY].Position;
-                var thatPos = ouch[CursY + 1].Position;
+                var thisPos = channels[CursY].Position;
+                var thatPos = channels[CursY + 1].Position;
                 if (CursY + 1 < game.MasterSong.Channels.Count)
                 {
-                    ouch[CursY].Position = thatPos;
-                    ouch[CursY + 1].Position = thisPos;
+                    channels[CursY].Position = thatPos;
+                    channels[CursY + 1].Position = thisPos;
                     CursY++;
                 }
             }
@@ -324,14 +323,14 @@ namespace dorvezo.Screens
 
         private void MoveChannelUp(Game1 game)
         {
-            var ouch = game.MasterSong.OrderedChannels;
+            var channels = game.MasterSong.OrderedChannels;
             // Precondition: CursY >= 1. No channel is moved above a master channel.
-            var thisPos = ouch[CursY - 1].Position;
-            var thatPos = ouch[CursY].Position;
-            if (!ouch[CursY - 1].IsMaster)
+            var thisPos = channels[CursY - 1].Position;
+            var thatPos = channels[CursY].Position;
+            if (!channels[CursY - 1].IsMaster)
             {
-                ouch[CursY - 1].Position = thatPos;
-                ouch[CursY].Position = thisPos;
+                channels[CursY - 1].Position = thatPos;
+                channels[CursY].Position = thisPos;
                 CursY--;
             }
 
@@ -346,7 +345,7 @@ namespace dorvezo.Screens
         private void OpenSetFilterSpeed(Game1 game, StateAwareInputState inputState)
         {
             // Powers of two from 1 to 256. Speed carries the multiplier and Text is its label.
-            List<FilterSpeed> names = new List<FilterSpeed>
+            List<FilterSpeed> speeds = new List<FilterSpeed>
             {
                 new FilterSpeed(1, "1x"),
                 new FilterSpeed(2, "2x"),
@@ -362,7 +361,7 @@ namespace dorvezo.Screens
             ContextMenu contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenu.ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
-                ContextMenuItems = names.Select(x => new ContextMenu.ContextMenuModel.MenuItem
+                ContextMenuItems = speeds.Select(x => new ContextMenu.ContextMenuModel.MenuItem
                     {Text = x.Text, Action = () => SetSpeed(game, x.Speed)}).ToList()
             });
 
@@ -403,11 +402,11 @@ namespace dorvezo.Screens
             ContextMenu contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenu.ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
-                ContextMenuItems = game.NGPackStorage.ChannelTypes.DistinctBy(x => x.ChannelType).Where(x => x.ChannelType != null).Select(ctt => new ContextMenu.ContextMenuModel.MenuItem
+                ContextMenuItems = game.NGPackStorage.ChannelTypes.DistinctBy(x => x.ChannelType).Where(x => x.ChannelType != null).Select(channelType => new ContextMenu.ContextMenuModel.MenuItem
                     {
-                        Text = ctt.ChannelType, Action = () =>
+                        Text = channelType.ChannelType, Action = () =>
                         {
-                            OpenAddChannelSubPackMenu(game, ctt.ChannelType, inputState);
+                            OpenAddChannelSubPackMenu(game, channelType.ChannelType, inputState);
                         }, CloseOnAction = true
                     }).ToList()
             });
@@ -502,6 +501,11 @@ namespace dorvezo.Screens
             CollapseArea(game);
         }
 
+        /// <summary>
+        /// The source blocks are read in rising x while each lands copyWidth columns to the left,
+        /// so every destination has already been moved out before it is written. Shifting toward
+        /// lower columns must keep this ascending order.
+        /// </summary>
         private void CollapseArea(Game1 game)
         {
             // SongLength is refreshed before it bounds the shift loop below.
@@ -521,11 +525,6 @@ namespace dorvezo.Screens
             }
         }
 
-        /// <summary>
-        /// The source blocks are read in rising x while each lands copyWidth columns to the left,
-        /// so every destination has already been moved out before it is written. Shifting toward
-        /// lower columns must keep this ascending order.
-        /// </summary>
         private void Copy(Game1 game)
         {
             CopyBuffer = songUtilities.MakeCopyBuffer(game.MasterSong, (int)SelectStart.X, (int)SelectEnd.X, (int)SelectStart.Y, (int)SelectEnd.Y);
@@ -595,7 +594,7 @@ namespace dorvezo.Screens
             {
                 // The column follows the cursor, but the row stays at CopyBuffer.Source.Y. Pasted
                 // blocks therefore land on the channels they were copied from.
-                songUtilities.PasteOverwrite(ref game.MasterSong, CopyBuffer, (int)CursX, (int)CopyBuffer.Source.Y);
+                songUtilities.PasteOverwrite(ref game.MasterSong, CopyBuffer, CursX, (int)CopyBuffer.Source.Y);
             }
             ScreenManager.RemoveAllMenus();
         }

@@ -69,16 +69,16 @@ namespace dorvezo.Screens
                     // slice and 25 px into it, 25/40*4 = 2.5, which floors to quarter 2. A
                     // negative X here gives a negative remainder, and the range check below
                     // filters it out.
-                    var partial = gridAreaPosition.X % scaleSliceWidth;
-                    var par = partial / scaleSliceWidth;
+                    var remainder = gridAreaPosition.X % scaleSliceWidth;
+                    var fraction = remainder / scaleSliceWidth;
 
-                    var subSlice = par * 4f;
+                    var subSlice = fraction * 4f;
                     var subSliceFloor = Math.Floor(subSlice);
                     MouseCursXSub = (int) subSliceFloor;
                     // Each channel row is its height plus a 4 px gap, so the gap counts toward the
                     // row above it.
-                    var mouse = (int) Math.Floor(gridAreaPosition.Y / (scaleChannelHeight + ChannelSpacing));
-                    MouseCursY = mouse + YScrollOffset;
+                    var row = (int) Math.Floor(gridAreaPosition.Y / (scaleChannelHeight + ChannelSpacing));
+                    MouseCursY = row + YScrollOffset;
 
 
                     var currentBlock = game.MasterSong.SafeGetBlock(MouseCursX, MouseCursY);
@@ -376,11 +376,11 @@ namespace dorvezo.Screens
             // A cursor on the append slot, or past it, has nothing to remove.
             if (TriggerFxYCursor < slice.TriggerFx.Count)
             {
-                var fxId = slice.TriggerFx[TriggerFxYCursor];
+                var fx = slice.TriggerFx[TriggerFxYCursor];
 
                 // Remove takes out the first element equal to the one fetched, which may not be
                 // the one at the cursor if an equal entry comes earlier in the list.
-                slice.TriggerFx.Remove(fxId);
+                slice.TriggerFx.Remove(fx);
             }
         }
 
@@ -401,13 +401,13 @@ namespace dorvezo.Screens
                 });
             }
 
-            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
             });
 
-            ScreenManager.AddScreen(ct);
+            ScreenManager.AddScreen(contextMenu);
         }
 
         private void OpenTriggerFxTimeMenu(Game1 game, StateAwareInputState inputState)
@@ -426,13 +426,13 @@ namespace dorvezo.Screens
             }
 
 
-            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
             });
 
-            ScreenManager.AddScreen(ct);
+            ScreenManager.AddScreen(contextMenu);
         }
 
         private void OpenTriggerFxPitchMenu(Game1 game, StateAwareInputState inputState)
@@ -473,13 +473,13 @@ namespace dorvezo.Screens
                 Action = () => InsertPitch(game, 24),
                 CloseOnAction = true
             });
-            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
             });
 
-            ScreenManager.AddScreen(ct);
+            ScreenManager.AddScreen(contextMenu);
         }
 
         private void OpenFxTypeMenu(Game1 game, StateAwareInputState inputState)
@@ -504,12 +504,12 @@ namespace dorvezo.Screens
 
             menuItems.Add(new ContextMenuModel.MenuItem()
                     {Text = "Slice", Action = () => OpenTriggerFxSliceMenu(game, inputState), CloseOnAction = true});
-            var ct = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
+            var contextMenu = new ContextMenu(spriteBatch, assets, new ContextMenuModel()
             {
                 Position = CursorPosition(inputState),
                 ContextMenuItems = menuItems
             });
-            ScreenManager.AddScreen(ct);
+            ScreenManager.AddScreen(contextMenu);
         }
         #endregion
     }

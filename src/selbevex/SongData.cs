@@ -112,8 +112,8 @@ namespace selbevex
                             // The pack code is the part of the format name before the first
                             // underscore, and it is matched case-insensitively. missingProduct is
                             // null when no product has that code.
-                            var firstLetFourCode = channel.ChannelFormat.Split('_').First();
-                            var missingProduct = selbevexProducts.FirstOrDefault(x => x.FourLetterCode.ToLower() == firstLetFourCode.ToLower());
+                            var fourLetterCode = channel.ChannelFormat.Split('_').First();
+                            var missingProduct = selbevexProducts.FirstOrDefault(x => x.FourLetterCode.ToLower() == fourLetterCode.ToLower());
                             Debug.WriteLine(missingProduct);
                             game.ShowMissingProductUi(missingProduct);
 
@@ -474,9 +474,9 @@ namespace selbevex
                     SliceModel[a] = new SliceModel();
                     SliceModel[a].TriggerFx = new List<TriggerFXData>();
 
-                    foreach (var waterfall in o.SliceModel[a].TriggerFx)
+                    foreach (var fx in o.SliceModel[a].TriggerFx)
                     {
-                        SliceModel[a].TriggerFx.Add(new TriggerFXData { Id = waterfall.Id, Param = waterfall.Param });
+                        SliceModel[a].TriggerFx.Add(new TriggerFXData { Id = fx.Id, Param = fx.Param });
                     }
 
                     for (var automation_count = 0; automation_count < 4; automation_count++)
@@ -488,13 +488,13 @@ namespace selbevex
                             AutomationSystem[a].Automation[automation_count].TrickSystem =
                                 new TrickSystem(o.AutomationSystem[a].Automation[automation_count].TrickSystem);
                             AutomationSystem[a].Automation[automation_count].Start =
-                                (float) o.AutomationSystem[a].Automation[automation_count].Start;
+                                o.AutomationSystem[a].Automation[automation_count].Start;
                             AutomationSystem[a].Automation[automation_count].End =
-                                (float) o.AutomationSystem[a].Automation[automation_count].End;
+                                o.AutomationSystem[a].Automation[automation_count].End;
                             AutomationSystem[a].Automation[automation_count].AmpStart =
-                                (float) o.AutomationSystem[a].Automation[automation_count].AmpStart;
+                                o.AutomationSystem[a].Automation[automation_count].AmpStart;
                             AutomationSystem[a].Automation[automation_count].AmpEnd =
-                                (float) o.AutomationSystem[a].Automation[automation_count].AmpEnd;
+                                o.AutomationSystem[a].Automation[automation_count].AmpEnd;
                             AutomationSystem[a].Automation[automation_count].TrickSystem = new TrickSystem
                             {
                                 Speed = o.AutomationSystem[a].Automation[automation_count].TrickSystem.Speed,
@@ -704,8 +704,8 @@ namespace selbevex
             // Get the semitone number
             double relative = t2 / t1;
             double logged = Math.Log(relative);
-            double someValue = logged / 0.0577622689306736; // Don't know where the value is from, it's how the code of soundtouch worked
-            double multiplied = someValue * 100;
+            double semitones = logged / 0.0577622689306736; // about ln 2 / 12, the log of one semitone's frequency ratio
+            double multiplied = semitones * 100;
             double rounded = Math.Round(multiplied);
             double semitone_number = rounded / 100;
 
@@ -715,9 +715,7 @@ namespace selbevex
         // Get frequency for ez
         private float getFreq(float thisBPM)
         {
-            double SM_result = calculateSemiTone(thisBPM);
-            float demondotisbig = Convert.ToSingle(SM_result);
-            return demondotisbig;
+            return Convert.ToSingle(calculateSemiTone(thisBPM));
         }
 
         /// <summary>
@@ -752,14 +750,14 @@ namespace selbevex
 
                 for (var j = 0; j < 32; j++)
                 {
-                    // The trick phase wraps at 128, so ptp stays within [0, 1). Pos carries a
+                    // The trick phase wraps at 128, so phase stays within [0, 1). Pos carries a
                     // starting phase, and Speed sets how far the phase moves per point.
                     ppos += speed;
                     ppos = ppos % 128;
                     var pos = vi;
                     if (pos > 127) pos = 127;
-                    var ptp = ppos / 128f;
-                    var val = (float)(start + trick.Process.Invoke(ptp) * ampstart);
+                    var phase = ppos / 128f;
+                    var val = start + trick.Process.Invoke(phase) * ampstart;
                     if (val > 1) val = 1;
                     if (val < 0) val = 0;
                     start += step;

@@ -44,14 +44,13 @@ namespace selbevex
 			int actualEnd = Math.Max(CopyStart, CopyEnd);
             int actualBottom = Math.Max(topY, botY);
             int actualTop = Math.Min(topY, botY);
-            for (int s = actualStart, s2 = -1; s <= actualEnd; s++)
+            for (int x = actualStart; x <= actualEnd; x++)
             {
-                s2++;
-                for (int s3 = actualTop; s3 <= actualBottom; s3++)
+                for (int y = actualTop; y <= actualBottom; y++)
                 {
                 	// Columns at or past the song length are skipped, so a selection running off
                 	// the end clears only the existing part.
-                	if (s<inputsong.SongLength) inputsong.SafeSetBlock(s, s3, ClearBlock());
+                	if (x<inputsong.SongLength) inputsong.SafeSetBlock(x, y, ClearBlock());
                 }
             }
         }
@@ -69,37 +68,37 @@ namespace selbevex
             int copyXLength = Math.Max(CopyStart, CopyEnd) - actualStart;
             int copyYLength = actualBottom - actualTop;
         
-            var returnlist = new CopyBufferModel()
+            var copyBuffer = new CopyBufferModel()
             {
                 Source = new Vector2(CopyStart, actualTop),
                 CopyData = new SongData.BlockData[copyXLength + 1, copyYLength + 1]
             };
-            for (int s = actualStart, s2 = -1; s <= actualEnd; s++)
+            for (int x = actualStart, bufferX = -1; x <= actualEnd; x++)
             {
-                s2++;
-                for (int s3 = actualTop, s4 = -1; s3 <= actualBottom; s3++)
+                bufferX++;
+                for (int y = actualTop, bufferY = -1; y <= actualBottom; y++)
                 {
-                    s4++;
+                    bufferY++;
                     // Each cell is built anew from the song's block rather than referenced.
-                    returnlist.CopyData[s2, s4] = new SongData.BlockData(inputsong.SafeGetBlock(s, s3));
+                    copyBuffer.CopyData[bufferX, bufferY] = new SongData.BlockData(inputsong.SafeGetBlock(x, y));
                 }
             }
-            return returnlist;
+            return copyBuffer;
         }
 
         public void PasteOverwrite(ref SongData inputsong, CopyBufferModel copybuffer, int xpos, int ypos)
         {
-            for (int i2 = 0; i2 < copybuffer.CopyData.GetLength(1) && ypos + i2 < inputsong.Channels.Count; i2++)
+            for (int row = 0; row < copybuffer.CopyData.GetLength(1) && ypos + row < inputsong.Channels.Count; row++)
             {
                 // A row is pasted only when its target channel has the same format as the channel
                 // it was copied from; other rows are left as they are.
-                if (inputsong.Channels[ypos + i2].ChannelFormat == inputsong.Channels[(int)copybuffer.Source.Y + i2].ChannelFormat)
+                if (inputsong.Channels[ypos + row].ChannelFormat == inputsong.Channels[(int)copybuffer.Source.Y + row].ChannelFormat)
                 {
-                	for (int i = 0; i < copybuffer.CopyData.GetLength(0); i++)
+                	for (int column = 0; column < copybuffer.CopyData.GetLength(0); column++)
                 	{
                         // SafeSetBlock stores a copy, so pasting one buffer twice gives the song
                         // blocks of its own.
-                        inputsong.SafeSetBlock(xpos + i, ypos + i2, copybuffer.CopyData[i, i2]);
+                        inputsong.SafeSetBlock(xpos + column, ypos + row, copybuffer.CopyData[column, row]);
                 	}
                 }
             }
@@ -118,10 +117,7 @@ namespace selbevex
                     int n = fileList.Length;
                     for (int i = 0; i < n; i++)
                     {
-                        string filename;
-                        filename = fileList[i];
-                        string path;
-                        path = saveDevice.BuildPath(filename);
+                        string path = saveDevice.BuildPath(fileList[i]);
                         // Every file gets the same fixed date; the path built above is not used.
                         dates[i] = System.Convert.ToDateTime("01/01/1971");
                     }

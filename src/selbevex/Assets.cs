@@ -74,7 +74,7 @@ namespace selbevex
         menuarrows,
         checkboxon,
         checkboxoff,
-        mnsVStha,
+        companyLogos,
         livesend,
         FileDialogueTop, FileDialogueBottom,
         MenuDialogueTop, MenuDialogueTopOptions, MenuDialogueTopTutorials, MenuDialogueBottom,
@@ -192,7 +192,7 @@ namespace selbevex
             TriggerCursorTop = NPC.ContentLoad("Interface\\GuiImages\\trigger_TP");
             TriggerCursorBot = NPC.ContentLoad("Interface\\GuiImages\\trigger_BP");
             // These two assets sit at the content root, not under Interface.
-            mnsVStha = NPC.ContentLoad("companylogos");
+            companyLogos = NPC.ContentLoad("companylogos");
             companylogo = NPC.ContentLoad("splashscreen");
             menuarrows = NPC.ContentLoad("Interface\\GuiImages\\lrarrows");
             checkboxon = NPC.ContentLoad("Interface\\GuiImages\\checkboxon");

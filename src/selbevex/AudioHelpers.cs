@@ -32,13 +32,13 @@ namespace selbevex
             }
             else
             {
-                var b = File.ReadAllBytes(file);
+                var bytes = File.ReadAllBytes(file);
                 // Drops 48 leading and 40 trailing bytes; a 1000-byte file yields 912 sample
                 // bytes, and a file under 88 bytes throws.
-                var bx = new byte[b.Length - 88];
-                System.Buffer.BlockCopy(b, 48, bx, 0, bx.Length);
-                SoundEffectCache.Add(file.ToLower(), bx);
-                return bx;
+                var samples = new byte[bytes.Length - 88];
+                System.Buffer.BlockCopy(bytes, 48, samples, 0, samples.Length);
+                SoundEffectCache.Add(file.ToLower(), samples);
+                return samples;
             }
         }
 

@@ -456,7 +456,7 @@ namespace dorvezo.Screens
                 // height centred in the header.
                 float baseY = headerSize + (actualChannelHeight * (game.MasterSong.Channels.Count - YScrollOffset)) + (channelGap * (game.MasterSong.Channels.Count - YScrollOffset));
                 Rectangle drawRectangle = new Rectangle((int)(channelHeaderActualSize / 2 - (actualChannelHeight / 2)), (int)baseY, (int)actualChannelHeight, (int)actualChannelHeight);
-                spriteBatch.Draw(game.Assets.AddChannel, drawRectangle, Color.White * (addChanelFloatOver ? 1 : 0.5f));
+                spriteBatch.Draw(game.Assets.AddChannel, drawRectangle, Color.White * (hoveringAddChannel ? 1 : 0.5f));
             }
 
 

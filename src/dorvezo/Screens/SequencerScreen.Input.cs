@@ -186,9 +186,9 @@ namespace dorvezo.Screens
                     float y = (headerSize + (headerFullHeight * (game.MasterSong.Channels.Count - YScrollOffset)) + (gap * (game.MasterSong.Channels.Count - YScrollOffset)));
                     Rectangle addChannelRectangle = new Rectangle((int)((channelHeaderWidthZoom / 2f) - (headerFullHeight / 2f)), (int)(y), (int)(headerFullHeight), (int)(headerFullHeight));
 
-                    addChanelFloatOver = addChannelRectangle.Contains(mousePos);
+                    hoveringAddChannel = addChannelRectangle.Contains(mousePos);
 
-                    if (addChanelFloatOver)
+                    if (hoveringAddChannel)
                     {
                         if (inputState.IsMouseButtonJustPressed(MouseButtons.LeftMouse))
                         {

@@ -84,7 +84,7 @@ namespace dorvezo.Screens
         /// </summary>
         public Vector2 InitialSelectEnd;
 
-        private bool addChanelFloatOver;
+        private bool hoveringAddChannel;
         private bool hoveringLeftAutomation;
         private bool hoveringRightAutomation;
 

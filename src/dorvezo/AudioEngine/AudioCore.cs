@@ -604,12 +604,12 @@ namespace dorvezo.AudioEngine
                             {
                                 case FilterDo.LowPass:
                                     calcSample =
-                                        (short)(((BiQuad)channel.LowpassFilter).Process(calcSample *
+                                        (short)(channel.LowpassFilter.Process(calcSample *
                                             LowPassMaxVolume) * LowPassMaxVolume);
                                     break;
                                 case FilterDo.HighPass:
                                     calcSample =
-                                        (short)(((BiQuad)channel.HighpassFilter).Process(calcSample *
+                                        (short)(channel.HighpassFilter.Process(calcSample *
                                             HighPassMaxVolume) * HighPassMaxVolume);
                                     break;
                                 case FilterDo.BitCrush:

@@ -236,14 +236,14 @@ namespace dorvezo.Screens
                 {
                     // First throws unless a channel type named "Master" exists. A channel with no
                     // format is drawn with the Master type.
-                    var pattern = game.NGPackStorage.ChannelTypes.First(x => x.Name == "Master");
+                    var channelType = game.NGPackStorage.ChannelTypes.First(x => x.Name == "Master");
                     if (songChannel.ChannelFormat != null)
                     {
-                        pattern = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == songChannel.ChannelFormat.ToLower());
+                        channelType = game.NGPackStorage.ChannelTypes.FirstOrDefault(x => x.Name.ToLower() == songChannel.ChannelFormat.ToLower());
                     }
-                    // A format that matches no channel type leaves pattern null, and the whole
+                    // A format that matches no channel type leaves channelType null, and the whole
                     // header for that row is skipped, meters included.
-                    if (pattern != null)
+                    if (channelType != null)
                     {
                         float baseY = headerSize + (actualChannelHeight * (y - YScrollOffset)) + (channelGap * (y - YScrollOffset));
                         float rectWidth = channelHeaderActualSize;
@@ -251,7 +251,7 @@ namespace dorvezo.Screens
                         // px at 318.
                         float volRecWidth = 18 / (channelHeaderWidth / channelHeaderActualSize);
                         Rectangle outline = new Rectangle(0, (int)baseY, (int)rectWidth, (int)actualChannelHeight);
-                        Color bg = pattern.Color;
+                        Color bg = channelType.Color;
                         Rectangle backRectangle = new Rectangle(outline.X, outline.Y, (int)(outline.Width - volRecWidth), outline.Height);
                         
                         spriteBatch.Draw(game.pixel, backRectangle, Color.Black);
@@ -267,7 +267,7 @@ namespace dorvezo.Screens
                             spriteBatch.Draw(game.pixel, backRectangle, bg * 0.75f * transp * 0.5f);
                         }
 
-                        string display = pattern.PrettyNameName;
+                        string display = channelType.PrettyNameName;
                         // On the cursor row the name is hidden in mixer mode or while hovering,
                         // because the controls are drawn there instead.
                         if ((!InMixerMode && !mouseOverHeaders) || CursY != y)
@@ -290,7 +290,7 @@ namespace dorvezo.Screens
                         }
                         var baseRec = new Rectangle(backRectangle.X + backRectangle.Width, backRectangle.Y, (int)volRecWidth, backRectangle.Height);
                         spriteBatch.Draw(game.pixel, baseRec, Color.Black);
-                        spriteBatch.Draw(game.pixel, baseRec, pattern.Color * 0.15f);
+                        spriteBatch.Draw(game.pixel, baseRec, channelType.Color * 0.15f);
                         if (InMixerMode)
                         {
                             // The filled height is Mixer times the row height, measured up from

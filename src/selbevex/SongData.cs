@@ -72,13 +72,13 @@ namespace selbevex
         /// Any failure here, whether reading, unzipping or parsing, ends in an alert instead of an
         /// exception. A song that uses a pack not in storage is never assigned.
         /// </summary>
-        public static void LoadSong(string ofdFileName, Game1 game)
+        public static void LoadSong(string fileName, Game1 game)
         {
             try
             {
-                var songDataText = File.ReadAllText(ofdFileName);
+                var songDataText = File.ReadAllText(fileName);
 
-                if (ofdFileName.EndsWith(".eez"))
+                if (fileName.EndsWith(".eez"))
                 {
                     // A ".eez" file holds compressed text that has to be unzipped before it can be
                     // parsed as JSON.

@@ -32,7 +32,7 @@ namespace dorvezo.Screens
                 OpenSpeedMenu(game);
             }
 
-            if (Mode != 0)
+            if (Mode != SequencerMode.PlayBack)
             {
                 if (inputState.IsComboButtonJustPressed(new ComboInput { GamePadButton = Buttons.Back, Key = Keys.Escape }))
                 {

@@ -316,8 +316,8 @@ namespace dorvezo.AudioEngine
         }
 
         /// <summary>
-        /// position is the block index. For the master channel, the source is GetBuffer's mix of every
-        /// other channel for this side, so this call recurses into GetLoop once per channel.
+        /// position is the block index. For the master channel, the source is GetBuffer's mix of
+        /// every other channel for this side, so this call recurses into GetLoop once per channel.
         /// </summary>
         public short[] GetLoop(SongData song, SongData.Channel channel, int position, SongData.Channel blockChannel, NGLoopModel.ChannelRequired channelRequired)
         {
